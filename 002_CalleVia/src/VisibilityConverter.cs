@@ -1,0 +1,34 @@
+using System;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Data;
+
+namespace CalleVia
+{
+    /// <summary>
+    /// Only a boxed true gives Visible; false or any other boxed type gives Collapsed.
+    /// </summary>
+    public class VisibilityConverter : IValueConverter
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            try
+            {
+                return (bool)value ? Visibility.Visible : Visibility.Collapsed;
+            }
+            catch (InvalidCastException)
+            {
+                return Visibility.Collapsed;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // The binding is one-way, so converting back always throws.
+            throw new NotSupportedException();
+        }
+    }
+}
