@@ -10,8 +10,6 @@ using System.Reflection;
 using CalleVia.DataModel;
 using CalleVia.DataLinkAccess;
 using CalleVia.GUILayer;
-using CalleVia.ObjectModels;
-using CalleVia.SystemService;
 using TestConfigLoader;
 using AsyncLogging;
 using Options;
@@ -156,7 +154,7 @@ namespace CalleVia
                     guiTest.SetTestModel = item;
                     guiTest.SendEvent += this.OnDiagnosticTestEvent;
 
-                    Binding isEnableBinding = new Binding("SupportedTest");
+                    Binding isEnableBinding = new Binding("TestSupported");
                     isEnableBinding.Source = item;
                     BindingOperations.SetBinding(currentTabItem, TabItem.IsEnabledProperty, isEnableBinding);
                 }
@@ -168,7 +166,7 @@ namespace CalleVia
             }
         }
 
-        private void OnDiagnosticTestEvent(object sender, CalleVia.ObjectModels.EventArgs e)
+        private void OnDiagnosticTestEvent(object sender, CalleVia.EventArgs e)
         {
             EventMonitor(e);
         }
@@ -181,7 +179,7 @@ namespace CalleVia
                 // EventMonitor takes object so it fits WaitCallback.
                 if (this.CheckAccess())
                 {
-                    CalleVia.ObjectModels.EventArgs eventArgs = (CalleVia.ObjectModels.EventArgs)e;
+                    CalleVia.EventArgs eventArgs = (CalleVia.EventArgs)e;
 
                     switch (eventArgs.EventType)
                     {
@@ -459,7 +457,7 @@ namespace CalleVia
                             // Runs after every connect, disconnect and failed match. The config
                             // path is empty unless the connect succeeded, because it was cleared
                             // at the start of this work. Each test tab's IsEnabled is bound to
-                            // SupportedTest, so the tabs follow whatever this call leaves there.
+                            // TestSupported, so the tabs follow whatever this call leaves there.
                             foreach (SELVENIXTestModel test in ConfigLoader.GetInstance().GetTestModels())
                             {
                                 if (test != null)

@@ -133,7 +133,7 @@ namespace AsyncLogging
                             // "H" is a 24-hour hour without a leading zero, for example
                             // "2024/01/05 9:07:03".
                             String timePrefix = DateTime.Now.ToString("yyyy/MM/dd H:mm:ss");
-                            writer.WriteLine(timePrefix + ResourceStrings.StringTable.uJsgRWsKNh(6050) + level2prefix[log.GetSeverity()] + ResourceStrings.StringTable.uJsgRWsKNh(6056) + log.Description);
+                            writer.WriteLine(timePrefix + ResourceStrings.StringTable.GetString(6050) + level2prefix[log.GetSeverity()] + ResourceStrings.StringTable.GetString(6056) + log.Description);
                             //每个异常需要增加时间前缀
                             if (log.GetException() != null)
                             {
@@ -150,7 +150,7 @@ namespace AsyncLogging
                 //捕获后，直接设置isProcessAlive=false;退出线程，避免线程体进行无限次循环
                 catch (Exception ex)
                 {
-                    writer.WriteLine(ResourceStrings.StringTable.uJsgRWsKNh(6062));
+                    writer.WriteLine(ResourceStrings.StringTable.GetString(6062));
                     writer.WriteLine(ex.Message);
                     writer.WriteLine(ex.InnerException);
                     writer.WriteLine(ex.StackTrace);

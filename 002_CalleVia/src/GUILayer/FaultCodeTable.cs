@@ -355,9 +355,9 @@ namespace CalleVia.GUILayer
                     {
                         foreach (int fc in _FaultCodesToWatch)
                         {
-                            // The match needs the status to be exactly "ACTIVE", compared
+                            // The match needs the status of an active fault, "NewFault", compared
                             // ordinally and so case-sensitive.
-                            if (FaultCodeList.Any(p => ((p.FaultCode == (int)fc) && (String.CompareOrdinal(p.FaultStatus, "ACTIVE") == 0))))
+                            if (FaultCodeList.Any(p => ((p.FaultCode == (int)fc) && (String.CompareOrdinal(p.FaultStatus, "NewFault") == 0))))
                             {
                                 // This class only ever sets the flag to true.
                                 _FaultViolation = true;

@@ -418,9 +418,9 @@ namespace CalleVia.GUILayer
                     {
                         try
                         {
-                            string FaultMessage;
+                            string FaultMessage = string.Empty;
 
-                            if ((!DataLinkAccess.DataLinkAccess.Instance.TestPreconditionsMet(mDiagnosticTest.PreconditionParaList, out FaultMessage, false)) ||
+                            if ((!DataLinkAccess.DataLinkAccess.Instance.TestPreconditionsMet(mDiagnosticTest.PreconditionParaList, ref FaultMessage, false)) ||
                                 (FaultCodeModel.Instance.FaultViolation))
                             {
                                 if (mDiagnosticTest.CurrentState == TestState.TestSteps)
@@ -524,10 +524,10 @@ namespace CalleVia.GUILayer
 
         private void RunPreconditions()
         {
-            string GetFaultText;
+            string GetFaultText = string.Empty;
 
             //Check the test conditions;
-            if (DataLinkAccess.DataLinkAccess.Instance.TestPreconditionsMet(mDiagnosticTest.PreconditionParaList, out GetFaultText, true) &&
+            if (DataLinkAccess.DataLinkAccess.Instance.TestPreconditionsMet(mDiagnosticTest.PreconditionParaList, ref GetFaultText, true) &&
                 (!FaultCodeModel.Instance.FaultViolation))
             {
                 foreach (PreconditionParameter check in mDiagnosticTest.PreconditionParaList)
@@ -627,8 +627,8 @@ namespace CalleVia.GUILayer
         private void RunStartEDM()
         {
             //Read in the ID and append it to the name
-            object ProcessED;
-            DataLinkAccess.DataLinkAccess.Instance.ReadParameter(Definitions.EngineDataID, ECMParameterType.Int, out ProcessED);
+            object ProcessED = string.Empty;
+            DataLinkAccess.DataLinkAccess.Instance.ReadParameter(Definitions.EngineDataID, ECMParameterType.Int, ref ProcessED);
             mOutputDataFileNamePrefix = mDiagnosticTest.EdmOutputFilePrefix + ConfigLoader.BuildTimestampedPath();
             // The placeholder Definitions.PacnId in the prefix is replaced with the engine data ID
             // read from the controller.
@@ -971,7 +971,7 @@ namespace CalleVia.GUILayer
                         if (Parameters[i].StartsWith(Definitions.OperationOptionLoad))
                         {
                             object loadValue = null;
-                            DataLinkAccess.DataLinkAccess.Instance.ReadParameter(Parameters[i].Replace(Definitions.OperationOptionLoad, ""), ECMParameterType.String, out loadValue);
+                            DataLinkAccess.DataLinkAccess.Instance.ReadParameter(Parameters[i].Replace(Definitions.OperationOptionLoad, ""), ECMParameterType.String, ref loadValue);
                             Parameters[i] = loadValue.ToString().Trim(new char[] { '\0' });
                         }
                     }
@@ -1010,8 +1010,8 @@ namespace CalleVia.GUILayer
                     }
                     break;
                 case TestStepOperation.Compare:
-                    object j;
-                    if (DataLinkAccess.DataLinkAccess.Instance.ReadParameter(operation.ParaName, operation.ParaType, out j))
+                    object j = null;
+                    if (DataLinkAccess.DataLinkAccess.Instance.ReadParameter(operation.ParaName, operation.ParaType, ref j))
                     {
                         //Fixed Point
                         Results = CompareTest(operation, System.Convert.ToDouble(j));
