@@ -69,6 +69,7 @@ namespace CalleVia.Tests
             TestSupport.LoadConfiguration();
             TestSupport.SetNoEcm();
             Link.Instance.DisconnectDataLink();
+            Link.Instance.GetDeviceList();
             TestSupport.Events.Clear();
 
             Assert.False(Link.Instance.ConnectDataLink(0));
