@@ -66,13 +66,7 @@ namespace CalleVia.Tests
         [Fact]
         public void ConnectWithoutAnEcmFailsWithADebugMessage()
         {
-            TestSupport.LoadConfiguration();
-            TestSupport.SetNoEcm();
-            Link.Instance.DisconnectDataLink();
-            Link.Instance.GetDeviceList();
-            TestSupport.Events.Clear();
-
-            Assert.False(Link.Instance.ConnectDataLink(0));
+            Assert.False(TestSupport.Reopen(Path.Combine(Path.GetTempPath(), "no-such-ecm.txt")));
             EventArgs message = Assert.Single(TestSupport.Events);
             Assert.Equal(EventDefinition.DebugMessage, message.EventType);
             Assert.Equal(OptionState.DataLinkAccess, message.Source);

@@ -45,21 +45,25 @@ namespace CalleVia.Tests
         /// </summary>
         internal static DataLinkAccess.DataLinkAccess Connect(params string[] ecmLines)
         {
-            LoadConfiguration();
             string ecm = Path.Combine(Path.GetTempPath(), "selvenix-ecm.txt");
             File.WriteAllLines(ecm, ecmLines);
-            SetNativeEnvironment("SELVENIX_ECM", ecm, 1);
+            Assert.True(Reopen(ecm));
+            return DataLinkAccess.DataLinkAccess.Instance;
+        }
+
+        /// <summary>
+        /// Points the adapter stand-in at an ECM file, then closes the link, lists the adapters
+        /// and opens the first, as MainWindow does; the events of the open are kept.
+        /// </summary>
+        internal static bool Reopen(string ecmPath)
+        {
+            LoadConfiguration();
+            SetNativeEnvironment("SELVENIX_ECM", ecmPath, 1);
             DataLinkAccess.DataLinkAccess link = DataLinkAccess.DataLinkAccess.Instance;
             link.DisconnectDataLink();
             link.GetDeviceList();
             Events.Clear();
-            Assert.True(link.ConnectDataLink(0));
-            return link;
-        }
-
-        internal static void SetNoEcm()
-        {
-            SetNativeEnvironment("SELVENIX_ECM", Path.Combine(Path.GetTempPath(), "no-such-ecm.txt"), 1);
+            return link.ConnectDataLink(0);
         }
     }
 }
