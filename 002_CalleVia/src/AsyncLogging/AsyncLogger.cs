@@ -33,6 +33,11 @@ namespace AsyncLogging
                     {Options.OptionState.Info, "[INFO]"},
                     {Options.OptionState.Warn, "[WARN]"},
                     {Options.OptionState.None, ""},
+                    {Options.OptionState.LicenseTab, "[LicenseTab]"},
+                    {Options.OptionState.DataLinkAccess, "[DataLinkAccess]"},
+                    {Options.OptionState.Internal, "[Internal]"},
+                    {Options.OptionState.GUILayer, "[GUILayer]"},
+                    {Options.OptionState.Main, "[Main]"},
                 };
 
         /// <summary>
