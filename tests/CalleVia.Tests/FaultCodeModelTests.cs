@@ -37,5 +37,18 @@ namespace CalleVia.Tests
             Assert.False(Poll("fault=1234,1,0", "fault=55,1,1").FaultViolation);
             Assert.True(Poll("fault=1234,2,1").FaultViolation);
         }
+
+        [Fact]
+        public void ANewWatchStartsCleanOnceTheWatchedFaultHasCleared()
+        {
+            FaultCodeModel.Instance.FaultCodeList = new ObservableCollection<FaultCodeInfo>();
+            FaultCodeModel.Instance.FaultCodesToWatch = new[] { 1234 };
+            Assert.True(Poll("fault=1234,1,1").FaultViolation);
+
+            TestSupport.Connect("fault=1234,1,0");
+            FaultCodeModel.Instance.FaultCodesToWatch = new[] { 1234 };
+            FaultCodeModel.Instance.UpdateFaults();
+            Assert.False(FaultCodeModel.Instance.FaultViolation);
+        }
     }
 }

@@ -249,6 +249,7 @@ namespace CalleVia.GUILayer
             set
             {
                 _FaultCodesToWatch = value;
+                _FaultViolation = false;
             }
         }
         #endregion
@@ -359,7 +360,8 @@ namespace CalleVia.GUILayer
                             // ordinally and so case-sensitive.
                             if (FaultCodeList.Any(p => ((p.FaultCode == (int)fc) && (String.CompareOrdinal(p.FaultStatus, "NewFault") == 0))))
                             {
-                                // This class only ever sets the flag to true.
+                                // Setting FaultCodesToWatch clears the flag; it is set again
+                                // while a watched fault is still active.
                                 _FaultViolation = true;
                                 break;
                             }

@@ -120,6 +120,15 @@ namespace CalleVia.GUILayer
             }
 
             /// <summary>
+            /// Forget the last error and status message of an earlier run
+            /// </summary>
+            public void ClearLastText()
+            {
+                mLastErrorText = null;
+                mLastStatusText = null;
+            }
+
+            /// <summary>
             /// Post a message on the queue to be sent
             /// </summary>
             /// <param name="aMessage">Message to be posted to the queue</param>
@@ -516,10 +525,11 @@ namespace CalleVia.GUILayer
         private void RunInitialize()
         {
             mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_OperationCheckPre"), MessageKind.Operation);
-            // mMonitoring is cleared at the start of each run so the completion message depends
-            // only on this run.
+            // mMonitoring and the last error and status texts are cleared at the start of each run
+            // so the completion message and the final error depend only on this run.
             mDiagnosticTest.CurrentState = TestState.Preconditions;
             mMonitoring = false;
+            mMessageQueue.ClearLastText();
         }
 
         private void RunPreconditions()
@@ -1014,7 +1024,7 @@ namespace CalleVia.GUILayer
                     if (DataLinkAccess.DataLinkAccess.Instance.ReadParameter(operation.ParaName, operation.ParaType, ref j))
                     {
                         //Fixed Point
-                        Results = CompareTest(operation, System.Convert.ToDouble(j));
+                        Results = CompareTest(operation, System.Convert.ToDouble(j, CultureInfo.InvariantCulture));
 
                         // FailCode is still 0 here, so the fail text for code 0 is used.
                         if (!Results && !string.IsNullOrEmpty(operation.GetFailText(FailCode)))
