@@ -45,10 +45,8 @@ namespace CalleVia.Tests
             FaultCodeModel.Instance.FaultCodesToWatch = new[] { 1234 };
             Assert.True(Poll("fault=1234,1,1").FaultViolation);
 
-            TestSupport.Connect("fault=1234,1,0");
             FaultCodeModel.Instance.FaultCodesToWatch = new[] { 1234 };
-            FaultCodeModel.Instance.UpdateFaults();
-            Assert.False(FaultCodeModel.Instance.FaultViolation);
+            Assert.False(Poll("fault=1234,1,0").FaultViolation);
         }
     }
 }
