@@ -379,28 +379,37 @@ namespace CalleVia
                                                 }));
                                             }
 
-                                            IsConnected = true;
-                                            ConfigLoader.GetInstance().SetConfigFilePath(productIdentification);
-
-                                            this.tbProductID.Dispatcher.Invoke(new Action(delegate
+                                            if (!DataLinkAccess.DataLinkAccess.Instance.IsConnected)
                                             {
-                                                // Strips NUL padding from both ends of the name.
-                                                this.tbProductID.Text = DataLinkAccess.DataLinkAccess.Instance.MarketingName.Trim('\0');
-                                            }));
-
-                                            //initial Fault Polling thread
-                                            sGUIFaultCodeTable.StartFaultPollingThread();
-
-                                            this.tabControl1.Dispatcher.Invoke(new Action(delegate
+                                                // The reopen failed: the teardown below closes the
+                                                // link and says that it could not be opened.
+                                                errorMsg1 = ConfigLoader.GetInstance().TranslateMessage("jkli89u97puio");
+                                            }
+                                            else
                                             {
-                                                this.tabControl1Selection();
-                                            }));
+                                                IsConnected = true;
+                                                ConfigLoader.GetInstance().SetConfigFilePath(productIdentification);
 
-                                            AddMessageToSystemLog(ConfigLoader.GetInstance().TranslateMessage("wei45ukfb"));
+                                                this.tbProductID.Dispatcher.Invoke(new Action(delegate
+                                                {
+                                                    // Strips NUL padding from both ends of the name.
+                                                    this.tbProductID.Text = DataLinkAccess.DataLinkAccess.Instance.MarketingName.Trim('\0');
+                                                }));
 
-                                            // Clearing the flag here is what keeps a good
-                                            // connection: it skips the teardown block.
-                                            connectSuccess = false;
+                                                //initial Fault Polling thread
+                                                sGUIFaultCodeTable.StartFaultPollingThread();
+
+                                                this.tabControl1.Dispatcher.Invoke(new Action(delegate
+                                                {
+                                                    this.tabControl1Selection();
+                                                }));
+
+                                                AddMessageToSystemLog(ConfigLoader.GetInstance().TranslateMessage("wei45ukfb"));
+
+                                                // Clearing the flag here is what keeps a good
+                                                // connection: it skips the teardown block.
+                                                connectSuccess = false;
+                                            }
                                         }
                                         else
                                         {

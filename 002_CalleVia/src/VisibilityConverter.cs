@@ -7,7 +7,7 @@ using System.Windows.Data;
 namespace CalleVia
 {
     /// <summary>
-    /// Only a boxed true gives Visible; false or any other boxed type gives Collapsed.
+    /// Only a boxed true gives Visible; false, null or any other boxed type gives Collapsed.
     /// </summary>
     public class VisibilityConverter : IValueConverter
     {
@@ -19,6 +19,10 @@ namespace CalleVia
                 return (bool)value ? Visibility.Visible : Visibility.Collapsed;
             }
             catch (InvalidCastException)
+            {
+                return Visibility.Collapsed;
+            }
+            catch (NullReferenceException)
             {
                 return Visibility.Collapsed;
             }

@@ -12,7 +12,7 @@ namespace CalleVia.Tests
 {
     public class AsyncLoggerTests
     {
-        // The logger is one per process and Shutdown stops it for good, so one test covers it.
+        // The logger is one per process, so one test covers it.
         [Fact]
         public void EntriesUnderALevelAndASourceAreInTheLogFileOnceShutdownReturns()
         {

@@ -20,6 +20,7 @@ namespace CalleVia.Tests
             "Coolant Temperature=f:85",
             "Gear Position=d:0",
             "Injector 1 Cutout=f:0",
+            "Fuel Trim=i:-5",
         };
 
         private static SELVENIXTestModel Cutout()
@@ -81,6 +82,25 @@ namespace CalleVia.Tests
 
             Assert.True(link.ReadParameter(ref speed));
             Assert.Equal("812.5", speed.ParaValue);
+        }
+
+        [Fact]
+        public void EveryReadGivesASignedIntAndAStringWithoutItsPadding()
+        {
+            Link link = TestSupport.Connect(Ecm);
+            ECMParameter monitored = new ECMParameter { ParaName = "Fuel Trim", ParaType = ECMParameterType.Int };
+            ECMTestStep saved = new ECMTestStep { ParaName = "Fuel Trim", ParaType = ECMParameterType.Int };
+            ECMTestStep text = new ECMTestStep { ParaName = "Marketing Name", ParaType = ECMParameterType.String };
+            object value = null;
+            object name = null;
+
+            Assert.True(link.ReadParameter(ref monitored));
+            Assert.True(link.ReadParameter(ref saved));
+            Assert.True(link.ReadParameter(ref text));
+            Assert.True(link.ReadParameter("Fuel Trim", ECMParameterType.Int, ref value));
+            Assert.True(link.ReadParameter("Marketing Name", ECMParameterType.String, ref name));
+            Assert.Equal(new object[] { "-5", "-5", "-5" }, new object[] { monitored.ParaValue, saved.ParaValue, value });
+            Assert.Equal(new object[] { "A100 Heavy Duty", "A100 Heavy Duty" }, new object[] { text.ParaValue, name });
         }
 
         [Fact]

@@ -20,11 +20,16 @@ namespace AsyncLogging
         private Thread workerThread;
 
         private volatile static AsyncLogger instance;
+        private static readonly Object instanceLock = new Object();
 
         public static AsyncLogger GetInstance()
         {
-            // Created on first use, and the constructor starts the writer thread.
-            return instance ?? (instance = new AsyncLogger());
+            // Created once on first use, even when two threads log first at the same time, and
+            // the constructor starts the writer thread.
+            lock (instanceLock)
+            {
+                return instance ?? (instance = new AsyncLogger());
+            }
         }
         private readonly Dictionary<Options.OptionState, string> level2prefix =
                 new Dictionary<Options.OptionState, string>()
@@ -62,8 +67,9 @@ namespace AsyncLogging
                     IsBackground = true,
                     Priority = ThreadPriority.Normal
                 };
-                workerThread.Start();
+                // Set before Start, so a writer that fails at once is not marked alive after it.
                 isThreadAlive =true;
+                workerThread.Start();
             }
             catch
             {
@@ -78,9 +84,10 @@ namespace AsyncLogging
                 logQueue = new Queue<Logging.LogEntry>();
             }
             // This starts a new writer if the last one failed to start or has exited. The new
-            // writer reopens the file in append mode.
+            // writer runs again and reopens the file in append mode.
             if (!isThreadAlive)
             {
+                isProcessAlive = true;
                 Start();
             }
             lock (queueLock)
@@ -102,8 +109,9 @@ namespace AsyncLogging
         public void Shutdown()
         {
             // Shutdown relies on the writer thread to empty the queue. Only then does it stop the
-            // loop and wait for the thread to flush and exit.
-            while (logQueue.Count > 0) //在必须成功输出完所有日志信息之后，退出进程
+            // loop and wait for the thread to flush and exit. A writer that has failed empties
+            // nothing, so it is not waited for.
+            while (logQueue.Count > 0 && isThreadAlive) //在必须成功输出完所有日志信息之后，退出进程
             {
                 Thread.Sleep(100);
             }
@@ -120,9 +128,18 @@ namespace AsyncLogging
 
         private void Run()
         {
-            using (
-                StreamWriter writer = new StreamWriter(TestConfigLoader.ConfigLoader.GetTertiaryDataRoot(),
-                    true))
+            StreamWriter logFile;
+            try
+            {
+                logFile = new StreamWriter(TestConfigLoader.ConfigLoader.GetTertiaryDataRoot(), true);
+            }
+            catch (Exception)
+            {
+                // The file cannot be opened: the entries stay queued for the next writer.
+                isThreadAlive = false;
+                return;
+            }
+            using (StreamWriter writer = logFile)
             {
                 try
                 {
@@ -160,7 +177,7 @@ namespace AsyncLogging
                     writer.WriteLine(ex.InnerException);
                     writer.WriteLine(ex.StackTrace);
                     // Ending the loop here lets the thread mark itself stopped, so the next
-                    // Enqueue starts a fresh writer.
+                    // Enqueue starts a fresh writer, which runs again.
                     isProcessAlive = false;
                 }
                 writer.Flush();

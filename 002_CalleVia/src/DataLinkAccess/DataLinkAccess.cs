@@ -392,7 +392,7 @@ namespace CalleVia.DataLinkAccess
 						//Gebe ggf. Bescheid, dass die Überprüfung begonnen wird.
 						if (string.IsNullOrEmpty(ppara.StatusText) == false)
 						{
-							EventArgs e = new EventArgs(EventDefinition.OperationMessage);
+							EventArgs e = new EventArgs(EventDefinition.OperationMessage) { StringPara = ppara.StatusText };
 							myEventHandler(this, e);
 						}
 
@@ -443,11 +443,11 @@ namespace CalleVia.DataLinkAccess
 									result = paravalue <
 											 double.Parse(ppara.ParaValue, CultureInfo.InvariantCulture);
 									break;
-								// NotEqual holds for any nonzero difference.
+								// NotEqual holds where Equal does not, for a difference of 0.0001 or more.
 								case CompareType.NotEqual:
 									result = Math.Abs(paravalue -
-													  double.Parse(ppara.ParaValue, CultureInfo.InvariantCulture)) >
-											 0;
+													  double.Parse(ppara.ParaValue, CultureInfo.InvariantCulture)) >=
+											 0.0001;
 									break;
 							}
 							//Nicht erfüllte Precondition: Fehlermeldung zusammenstellen
@@ -581,12 +581,11 @@ namespace CalleVia.DataLinkAccess
 									break;
 
 								case ECMParameterType.Int:
-									// RestoreValue keeps the signed bytes. The display uses the
-									// unsigned reading of the same four bytes, so a stored -1
-									// shows as 4294967295.
+									// RestoreValue and the display both use the signed reading, so
+									// a stored -1 shows as -1.
 									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToInt32(tempstring, 0));
 									para.DisplayParaValue =
-									BitConverter.ToUInt32(tempstring, 0)
+									BitConverter.ToInt32(tempstring, 0)
 													.ToString(CultureInfo.InvariantCulture);
 									break;
 
@@ -614,9 +613,10 @@ namespace CalleVia.DataLinkAccess
 						}
 						return true;
 					}
-					catch
+					catch (Exception ex)
 					{
 						IsTraced = false;
+						myEventHandler(this, new EventArgs(EventDefinition.DebugMessage) { EventDescription = StringTable.GetString(650), ObjectPara = ex, Source = OptionState.Internal });
 					}
 				}
 				return false;
@@ -675,11 +675,11 @@ namespace CalleVia.DataLinkAccess
 						switch (para.ParaType)
 						{
 							case ECMParameterType.String:
-								para.DisplayParaValue = Encoding.ASCII.GetString(tempstring);
+								para.DisplayParaValue = Encoding.ASCII.GetString(tempstring).Trim('\0');
 								break;
 							case ECMParameterType.Int:
 								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToInt32(tempstring, 0));
-								para.DisplayParaValue = BitConverter.ToUInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								para.DisplayParaValue = BitConverter.ToInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Uint:
 								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToUInt32(tempstring, 0));
@@ -740,10 +740,10 @@ namespace CalleVia.DataLinkAccess
 						switch (paraType)
 						{
 							case ECMParameterType.String:
-								value = Encoding.ASCII.GetString(tempstring);
+								value = Encoding.ASCII.GetString(tempstring).Trim('\0');
 								break;
 							case ECMParameterType.Int:
-								value = BitConverter.ToUInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								value = BitConverter.ToInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Uint:
 								value = BitConverter.ToUInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
@@ -913,9 +913,9 @@ namespace CalleVia.DataLinkAccess
 				return false;
 			}
 
-			// The size argument is always 1, whatever the length of operationArguments. A return
-			// value of 0 means success.
-			return (ExecuteOperation2(connection.Handle, operation, operationArguments, 1) == 0);
+			// The size argument is the length of operationArguments, 0 when there are none. A
+			// return value of 0 means success.
+			return (ExecuteOperation2(connection.Handle, operation, operationArguments, (operationArguments == null) ? 0u : (uint)operationArguments.Length) == 0);
 		}
 
 

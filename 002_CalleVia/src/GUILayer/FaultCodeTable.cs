@@ -147,26 +147,22 @@ namespace CalleVia.GUILayer
         {
             try
             {
-                while (faultPollingThreadFlag > 0)
+                // A poller that was shut down and replaced ends even when the flag is 1 again.
+                while (faultPollingThreadFlag > 0 && FaultCodePollingThread == Thread.CurrentThread)
                 {
                     // While disconnected, a pass only sleeps, so polling resumes by itself after
                     // reconnecting.
                     if (DataLinkAccess.DataLinkAccess.Instance.IsConnected)
                     {
-                        // Lock the polling mechanism of the DataLinkAccess first in order to prevent crashes
+                        // Wait until the DataLinkAccess is free; the UI thread takes the lock for
+                        // the read itself.
                         while (DataLinkAccess.DataLinkAccess.Instance.PollingLock)
                         {
                             Thread.Sleep(100);
                         }
-                        // The shared lock is waited on in 100 ms steps and then taken, so this
-                        // poll does not overlap other users of PollingLock.
-                        DataLinkAccess.DataLinkAccess.Instance.PollingLock = true;
 
                         // Send your stuff
                         UpdateFaultCodeModel(null);
-
-                        // Release the lock in the end
-                        DataLinkAccess.DataLinkAccess.Instance.PollingLock = false;
                     }
                     Thread.Sleep(1000);
                 }
@@ -196,7 +192,17 @@ namespace CalleVia.GUILayer
                     /////////////////////////////////////////////////////////////////////
                     // Inside UI Thread for synchronization
                     /////////////////////////////////////////////////////////////////////
+                    // Lock the polling mechanism of the DataLinkAccess first in order to prevent crashes.
+                    // The shared lock is waited on in 100 ms steps and taken at once when free, so
+                    // the read does not overlap other users of PollingLock.
+                    while (Interlocked.CompareExchange(ref DataLinkAccess.DataLinkAccess.Instance.PollingLock, true, false))
+                    {
+                        Thread.Sleep(100);
+                    }
                     FaultCodeModel.Instance.UpdateFaults();
+
+                    // Release the lock in the end
+                    DataLinkAccess.DataLinkAccess.Instance.PollingLock = false;
 
                     // Inform GUI update
                     NotifyPropertyChanged("FaultCodeList");

@@ -88,7 +88,12 @@ namespace CalleVia.GUILayer
             {
                 get
                 {
-                    return mQueue.Dequeue();
+                    // The test thread, the UI thread and the thread pool enqueue while the poll
+                    // thread takes messages, so the queue is locked for both.
+                    lock (mQueue)
+                    {
+                        return mQueue.Dequeue();
+                    }
                 }
             }
 
@@ -152,7 +157,10 @@ namespace CalleVia.GUILayer
                             break;
                         case MessageKind.Status:
                         case MessageKind.Operation:
-                            mQueue.Enqueue(new QueuedMessage(aMessage, aKind));
+                            lock (mQueue)
+                            {
+                                mQueue.Enqueue(new QueuedMessage(aMessage, aKind));
+                            }
                             break;
                         default:
                             break;
@@ -335,6 +343,11 @@ namespace CalleVia.GUILayer
         {
             try
             {
+                // One monitoring thread serves every later run, so it is started only once.
+                if (tMonitoringThread != null && tMonitoringThread.IsAlive)
+                {
+                    return;
+                }
                 tMonitoringThread = new Thread(this.MonitoringThread)
                 {
                     IsBackground = true,
@@ -545,7 +558,7 @@ namespace CalleVia.GUILayer
                     if (check.CheckContinuously)
                     {
                         // The monitoring thread is started only when at least one precondition has
-                        // to be checked continuously.
+                        // to be checked continuously, and only if it is not running yet.
                         StartMonitoringThread();
                         break;
                     }
@@ -570,14 +583,13 @@ namespace CalleVia.GUILayer
                 mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_OperationSave"), MessageKind.Operation);
 
                 //Wait for polling to finish before continuing
-                while (DataLinkAccess.DataLinkAccess.Instance.PollingLock)
+                // The data link is taken as soon as it is free and held for the whole save, so no
+                // other reader uses it between the reads. The lock is released below on every
+                // path, including the catch.
+                while (Interlocked.CompareExchange(ref DataLinkAccess.DataLinkAccess.Instance.PollingLock, true, false))
                 {
                     Thread.Sleep(100);
                 }
-
-                // The data link is held for the whole save so no other reader uses it between the
-                // reads. The lock is released below on every path, including the catch.
-                DataLinkAccess.DataLinkAccess.Instance.PollingLock = true;
 
                 foreach (ECMTestStep parameter in mDiagnosticTest.OperationList)
                 {
@@ -590,17 +602,20 @@ namespace CalleVia.GUILayer
                         if (!RestoreParameters.Contains(newParameter))
                         {
                             int Retries = 0;
+                            bool Saved;
 
                             // Up to four reads, one second apart. The loop also stops as soon as
                             // the test is no longer executing.
-                            while (!DataLinkAccess.DataLinkAccess.Instance.ReadParameter(ref newParameter) && mExecutingTests && (Retries < 3))
+                            while (!(Saved = DataLinkAccess.DataLinkAccess.Instance.ReadParameter(ref newParameter)) && mExecutingTests && (Retries < 3))
                             {
                                 Thread.Sleep(1000);
                                 mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_OperationRetry"), MessageKind.Operation);
                                 Retries++;
                             }
 
-                            if (Retries >= 3)
+                            // Aborts only when all four reads failed; a fourth read that succeeds
+                            // saves the value.
+                            if (Retries >= 3 && !Saved)
                             {
                                 mDiagnosticTest.CurrentState = TestState.Abort;
                                 mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_FailMessageComm"), MessageKind.Operation);
@@ -702,8 +717,8 @@ namespace CalleVia.GUILayer
             }
             else
             {
-                mMessageQueue.Enqueue("USER_OperationStartWrite", MessageKind.Operation);
-                mMessageQueue.Enqueue("USER_OperationStartWriteFail", MessageKind.Error);
+                mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_OperationStartWrite"), MessageKind.Operation);
+                mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_OperationStartWriteFail"), MessageKind.Error);
                 mDiagnosticTest.CurrentState = TestState.Abort;
             }
 
@@ -728,13 +743,11 @@ namespace CalleVia.GUILayer
 
         private void RunRestore(Stack<ECMTestStep> RestoreParameters)
         {
-            //Wait for polling to finish before continuing
-            while (DataLinkAccess.DataLinkAccess.Instance.PollingLock)
+            //Wait for polling to finish before continuing, and take the data link at once when free
+            while (Interlocked.CompareExchange(ref DataLinkAccess.DataLinkAccess.Instance.PollingLock, true, false))
             {
                 Thread.Sleep(100);
             }
-
-            DataLinkAccess.DataLinkAccess.Instance.PollingLock = true;
 
             // Restoring stops as soon as the link drops, and any values still on the stack are not
             // written.
@@ -909,7 +922,7 @@ namespace CalleVia.GUILayer
                                 // again. The polling lock is released here because a step can
                                 // throw while holding it.
                                 ShowMessage(ex.Message, "");
-                                mMessageQueue.Enqueue("USER_OperationAbort", MessageKind.Result);
+                                mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_OperationAbort"), MessageKind.Result);
                                 UpdateStatus(null);
                                 DataLinkAccess.DataLinkAccess.Instance.PollingLock = false;
                             }
@@ -947,26 +960,24 @@ namespace CalleVia.GUILayer
             switch (operation.Operation)
             {
                 case TestStepOperation.Write:
-                    // Waits until no one else holds the data link, then holds it for the write.
-                    while (DataLinkAccess.DataLinkAccess.Instance.PollingLock) { System.Threading.Thread.Sleep(100); }
-                    DataLinkAccess.DataLinkAccess.Instance.PollingLock = true;
+                    // Waits until no one else holds the data link, then takes it at once for the write.
+                    while (Interlocked.CompareExchange(ref DataLinkAccess.DataLinkAccess.Instance.PollingLock, true, false)) { System.Threading.Thread.Sleep(100); }
                     i = 0;
-                    while (!DataLinkAccess.DataLinkAccess.Instance.WriteParameter(operation, false) && i < 3)
+                    while (!(Results = DataLinkAccess.DataLinkAccess.Instance.WriteParameter(operation, false)) && i < 3)
                     {
-                        mMessageQueue.Enqueue("USER_CommandRetry", MessageKind.Operation);
+                        mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_CommandRetry"), MessageKind.Operation);
                         Thread.Sleep(1000);
                         i++;
                     }
-                    // i reaches 3 only after the fourth failed write, so true means one of the
-                    // four attempts succeeded.
-                    Results = (i < 3);
+                    // Results holds the last of up to four attempts, so true means one of them
+                    // succeeded.
                     DataLinkAccess.DataLinkAccess.Instance.PollingLock = false;
                     break;
                 case TestStepOperation.Execute:
                     if (!DataLinkAccess.DataLinkAccess.Instance.ExecuteOperation(operation.ParaName, operation.WriteValue))
                     {
                         Results = false;
-                        mMessageQueue.Enqueue("USER_FailMessage",
+                        mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_FailMessage"),
                                 MessageKind.Error);
                     }
                     break;
@@ -1077,7 +1088,7 @@ namespace CalleVia.GUILayer
 
                             mDiagnosticTest.TestStep += 1;
 
-                            mMessageQueue.Enqueue(operation.StatusText + "USER_RemainingTime" + (operation.TimeOut - Seconds) + "USER_RemainingTimeRemaining", MessageKind.Status);
+                            mMessageQueue.Enqueue(operation.StatusText + ConfigLoader.GetInstance().TranslateMessage("USER_RemainingTime") + (operation.TimeOut - Seconds) + ConfigLoader.GetInstance().TranslateMessage("USER_RemainingTimeRemaining"), MessageKind.Status);
                         }
                         Thread.Sleep(250);
                     }
@@ -1124,9 +1135,8 @@ namespace CalleVia.GUILayer
                         result = (value < limit);
                         break;
                     case CompareType.NotEqual:
-                        // NotEqual is true for any difference at all, so 2.0005 against 2 passes
-                        // both Equal and NotEqual.
-                        result = (Math.Abs(value - limit)  > 0);
+                        // NotEqual holds where Equal does not, for a difference of 0.001 or more.
+                        result = (Math.Abs(value - limit)  >= 0.001);
                         break;
                     default:
                         break;
@@ -1178,8 +1188,8 @@ namespace CalleVia.GUILayer
         /// <returns></returns>
         private int RunProcess(object data)
         {
-            // Results stays 0 when the test was stopped before the result file appeared and when
-            // an exception is caught below.
+            // Results stays 0 when the test was stopped before the result file appeared. An
+            // exception caught below gives -1, a failed analysis.
             int Results = 0;   //Assume the process has no exit code
 
             try
@@ -1246,6 +1256,7 @@ namespace CalleVia.GUILayer
                     Source = default(OptionState)
                 };
                 SendEvent(this, eMessage);
+                Results = -1;
             }
 
             return (Results);

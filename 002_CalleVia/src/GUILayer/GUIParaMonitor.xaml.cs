@@ -66,13 +66,12 @@ namespace CalleVia.GUILayer
                 {
                     if (MonitorFlag)
                     {
-                        // Waits until no other user holds the shared link, then claims it so this
-                        // pass does not interleave with their traffic.
-                        while (DataLinkAccess.DataLinkAccess.Instance.PollingLock)
+                        // Waits until no other user holds the shared link, then claims it in the
+                        // same step so this pass does not interleave with their traffic.
+                        while (Interlocked.CompareExchange(ref DataLinkAccess.DataLinkAccess.Instance.PollingLock, true, false))
                         {
                             Thread.Sleep(100);
                         }
-                        DataLinkAccess.DataLinkAccess.Instance.PollingLock = true;
                         if (ParaList != null)
                         {
                             foreach (ECMTestStep para in ParaList)
@@ -91,10 +90,11 @@ namespace CalleVia.GUILayer
                         DataLinkAccess.DataLinkAccess.Instance.PollingLock = false;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
                     // On any error, monitoring stops and the link is released so other users are
                     // not blocked; the thread idles until StartParaMonitor runs again.
+                    AsyncLogger.GetInstance().Log(Strings.ECMOperationCalledProcessFailed("QueryAllParameters"), default(OptionState), ex);
                     MonitorFlag = false;
                     DataLinkAccess.DataLinkAccess.Instance.PollingLock = false;
                 }
@@ -108,11 +108,12 @@ namespace CalleVia.GUILayer
             {
                 return;
             }
-            while (DataLinkAccess.DataLinkAccess.Instance.PollingLock && MonitorFlag) 
+            // The link is claimed in the same step as the wait ends, so a pass never runs while
+            // the list is replaced.
+            while (Interlocked.CompareExchange(ref DataLinkAccess.DataLinkAccess.Instance.PollingLock, true, false)) 
             { 
                 Thread.Sleep(100); 
             }
-            DataLinkAccess.DataLinkAccess.Instance.PollingLock = true;
             ParaList = mlist;
             // The property raises no change notice, so clearing and resetting DataContext makes
             // the grid re-read ParaMonitoringList.

@@ -53,12 +53,12 @@ namespace TestConfigLoader
 
         /// <summary>
         /// Path starts with a backslash and has no drive or CommonApplicationData prefix, so the
-        /// caller must prepend a root. The stamp is 14 digits: month, day, four-digit year, hour,
-        /// minute, second.
+        /// caller must prepend a root. The stamp is 14 digits: month, day, four-digit year, hour
+        /// of the 24-hour clock, minute, second.
         /// </summary>
         public static string BuildTimestampedPath()
         {
-            return "\\devSELVENIX\\Configurations\\EDMData_" + DateTime.Now.ToString("MMddyyyyhhmmss", CultureInfo.InvariantCulture) + ".xml";
+            return "\\devSELVENIX\\Configurations\\EDMData_" + DateTime.Now.ToString("MMddyyyyHHmmss", CultureInfo.InvariantCulture) + ".xml";
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace TestConfigLoader
         /// </summary>
         public static string BuildTimestampedRootPath()
         {
-            return GetCommonDataRoot() + "\\EDMData_" + DateTime.Now.ToString("MMddyyyyhhmmss", CultureInfo.InvariantCulture) + ".xml";
+            return GetCommonDataRoot() + "\\EDMData_" + DateTime.Now.ToString("MMddyyyyHHmmss", CultureInfo.InvariantCulture) + ".xml";
         }
 
         public void SetConfigFilePath(string path)
