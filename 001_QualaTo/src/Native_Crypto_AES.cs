@@ -12,12 +12,12 @@ namespace QualaTo {
         public fixed byte IV[16];
     }
 
-    internal static unsafe class Module1 {
+    internal static unsafe class NativeKeyBlock {
 
         /// <summary>
         /// Destructor of the key block: wipes the key and IV before the memory is released.
         /// </summary>
-        internal static void bcp(Native_Crypto_AES* native)
+        internal static void Destroy(Native_Crypto_AES* native)
         {
             *native = default(Native_Crypto_AES);
         }

@@ -8,7 +8,7 @@ namespace QualaTo {
 
     public class RSAES_PKCS15 : IDisposable {
 
-        private unsafe Native_Crypto_AES* m_pRSA;
+        private unsafe Native_Crypto_AES* m_pKeyBlock;
 
         private static readonly byte[] DataKey = Convert.FromHexString("31c7dd3509d6f5fd0d426cc5186c7dc83579a7e5654d13971f544cdc915f0b2e");
 
@@ -16,9 +16,9 @@ namespace QualaTo {
 
         public unsafe RSAES_PKCS15()
         {
-            this.m_pRSA = (Native_Crypto_AES*) NativeMemory.Alloc((nuint) sizeof(Native_Crypto_AES));
-            DataKey.CopyTo(new Span<byte>(this.m_pRSA->Key, 32));
-            DataIV.CopyTo(new Span<byte>(this.m_pRSA->IV, 16));
+            this.m_pKeyBlock = (Native_Crypto_AES*) NativeMemory.Alloc((nuint) sizeof(Native_Crypto_AES));
+            DataKey.CopyTo(new Span<byte>(this.m_pKeyBlock->Key, 32));
+            DataIV.CopyTo(new Span<byte>(this.m_pKeyBlock->IV, 16));
         }
 
         /// <summary>
@@ -29,32 +29,32 @@ namespace QualaTo {
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Key = new ReadOnlySpan<byte>(this.m_pRSA->Key, 32).ToArray();
-                byte[] plain = aes.DecryptCbc(Convert.FromBase64String(cipherText), new ReadOnlySpan<byte>(this.m_pRSA->IV, 16), PaddingMode.PKCS7);
+                aes.Key = new ReadOnlySpan<byte>(this.m_pKeyBlock->Key, 32).ToArray();
+                byte[] plain = aes.DecryptCbc(Convert.FromBase64String(cipherText), new ReadOnlySpan<byte>(this.m_pKeyBlock->IV, 16), PaddingMode.PKCS7);
                 return Encoding.UTF8.GetString(plain);
             }
         }
 
         private unsafe void DestroyNative()
         {
-            Native_Crypto_AES* native = this.m_pRSA;
+            Native_Crypto_AES* native = this.m_pKeyBlock;
             if (native != null)
             {
-                Module1.bcp(native);
-                Module1.delete((void*) native);
+                NativeKeyBlock.Destroy(native);
+                NativeKeyBlock.delete(native);
             }
-            this.m_pRSA = null;
+            this.m_pKeyBlock = null;
         }
 
         private unsafe void FinalizeNative()
         {
-            Native_Crypto_AES* native = this.m_pRSA;
+            Native_Crypto_AES* native = this.m_pKeyBlock;
             if (native != null)
             {
-                Module1.bcp(native);
-                Module1.delete((void*) native);
+                NativeKeyBlock.Destroy(native);
+                NativeKeyBlock.delete(native);
             }
-            this.m_pRSA = null;
+            this.m_pKeyBlock = null;
         }
 
         [HandleProcessCorruptedStateExceptions()]
@@ -62,16 +62,16 @@ namespace QualaTo {
         {
             if (disposing)
             {
-                Native_Crypto_AES* native = this.m_pRSA;
+                Native_Crypto_AES* native = this.m_pKeyBlock;
                 if (native != null)
                 {
-                    // bcp is called before delete, while the native object is still valid.
-                    Module1.bcp(native);
-                    Module1.delete((void*) native);
+                    // Destroy is called before delete, while the native object is still valid.
+                    NativeKeyBlock.Destroy(native);
+                    NativeKeyBlock.delete(native);
                 }
                 // Clearing the pointer after delete makes a repeated Dispose call skip the release
                 // instead of freeing the native object twice.
-                this.m_pRSA = null;
+                this.m_pKeyBlock = null;
             }
             else
             {
