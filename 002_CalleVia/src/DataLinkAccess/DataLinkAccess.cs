@@ -42,7 +42,7 @@ namespace CalleVia.DataLinkAccess
 		/// <param name="e">Argumente des Events</param>
 		public delegate void EventHandler(object sender, EventArgs e);
 
-		#region Soure imports
+		#region Source imports
 		/// <summary>
 		/// Strings are marshalled as ANSI, the default for DllImport.
 		/// </summary>
@@ -70,9 +70,9 @@ namespace CalleVia.DataLinkAccess
 		[DllImport("SELVENIXComService.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern int GetFaultData(sbyte deviceID, byte[] faultCode, ref uint faultCount);
 
-		#region Department
+		#region Operations and device information
 		[DllImport("SELVENIXComService.dll", EntryPoint = "ExecuteOperation", CallingConvention = CallingConvention.Cdecl)]
-		internal static extern sbyte ExecuteOperation2(sbyte deviceID, string operationName, byte[] inputData, uint inputDataSize);
+		internal static extern sbyte NativeExecuteOperation(sbyte deviceID, string operationName, byte[] inputData, uint inputDataSize);
 
 		[DllImport("SELVENIXComService.dll", CallingConvention = CallingConvention.Cdecl)]
 		internal static extern int GetDevicesCount();
@@ -160,7 +160,7 @@ namespace CalleVia.DataLinkAccess
 		private DeviceConnection connection;
 		private string cbfFileName;
 		private EventHandler myEventHandler;
-		private InstalledDevice[] tempInDev = null;
+		private InstalledDevice[] deviceRecords = null;
 		private readonly ObservableCollection<string> installedDevices;
 
 		private bool deviceConnected = false;
@@ -168,7 +168,7 @@ namespace CalleVia.DataLinkAccess
 		/// Set to true around every ReadSyncData call. DisconnectDataLink waits while it is true,
 		/// so each path that sets it must clear it again, including the catch blocks that rethrow.
 		/// </summary>
-		private bool IsTraced = false;
+		private bool IsReading = false;
 
 		//Standard parameters of the CAN-Bus for the MCxx: 250Kbps, Extended Frame (1939/2)
 		//The values are crucial for the MCxx to establish a Diag Session: This is the very first setting when establishing a connection.
@@ -250,14 +250,14 @@ namespace CalleVia.DataLinkAccess
 		{
 			try
 			{
-				// GetDeviceList must have filled tempInDev first. Otherwise nothing is opened and
+				// GetDeviceList must have filled deviceRecords first. Otherwise nothing is opened and
 				// the current connection state is returned unchanged. An index out of range ends
 				// in the catch below.
-				if (tempInDev != null && tempInDev.Length > 0)
+				if (deviceRecords != null && deviceRecords.Length > 0)
 				{
 					///Starte Verbindung mit Device
-					this.connection.Handle = ClipOpenConnection(1, (short)tempInDev[deviceindex].dlaChannelID,
-						tempInDev[deviceindex].driverPrefix, StringTable.GetString(48) + cbfFileName, string.Empty,
+					this.connection.Handle = ClipOpenConnection(1, (short)deviceRecords[deviceindex].dlaChannelID,
+						deviceRecords[deviceindex].driverPrefix, StringTable.GetString(48) + cbfFileName, string.Empty,
 						CANCONFIGPARA, CANCONFIGPARA.Length);
 					// The mode is reset on every open attempt.
 					this.connection.Mode = ConnectionMode.Undefined;
@@ -291,7 +291,7 @@ namespace CalleVia.DataLinkAccess
 			try
 			{
 				///Prüfung ob gerade Polling gemacht wird und dann ggf. warten, wobei die GUI nicht eingefroren werden soll!
-				while (IsTraced == true)
+				while (IsReading == true)
 				{
 					Thread.Sleep(1);
 				}
@@ -319,9 +319,9 @@ namespace CalleVia.DataLinkAccess
 			int DevicesCount = GetDevicesCount();
 			if (DevicesCount > 0)
 			{
-				tempInDev = new InstalledDevice[DevicesCount];
-				int sdevInDev = Marshal.SizeOf(tempInDev[0]);
-				IntPtr tempPtr = Marshal.AllocHGlobal(sdevInDev * DevicesCount);
+				deviceRecords = new InstalledDevice[DevicesCount];
+				int recordSize = Marshal.SizeOf(deviceRecords[0]);
+				IntPtr tempPtr = Marshal.AllocHGlobal(recordSize * DevicesCount);
 
 				try
 				{
@@ -329,22 +329,22 @@ namespace CalleVia.DataLinkAccess
 					// rebuilt to that count, while the buffer keeps the size taken from
 					// GetDevicesCount.
 					DevicesCount = RetrieveInstalledDevices(tempPtr);
-					tempInDev = new InstalledDevice[DevicesCount];
+					deviceRecords = new InstalledDevice[DevicesCount];
 					IntPtr ptrWalk = tempPtr;
 					for (int i = 0; i < DevicesCount; i++)
 					{
-						this.tempInDev[i] = (InstalledDevice)Marshal.PtrToStructure(ptrWalk, typeof(InstalledDevice));
+						this.deviceRecords[i] = (InstalledDevice)Marshal.PtrToStructure(ptrWalk, typeof(InstalledDevice));
 
 						// Descriptions of two characters or fewer are dropped and only the driver
-						// name is shown. The list index stays equal to the index into tempInDev,
+						// name is shown. The list index stays equal to the index into deviceRecords,
 						// which ConnectDataLink uses.
-						this.InstalledDevicesList.Add((tempInDev[i].deviceDescription.Length > 2)
-							? (tempInDev[i].deviceDescription + StringTable.GetString(330) + tempInDev[i].driverName)
-							: tempInDev[i].driverName);
+						this.InstalledDevicesList.Add((deviceRecords[i].deviceDescription.Length > 2)
+							? (deviceRecords[i].deviceDescription + StringTable.GetString(330) + deviceRecords[i].driverName)
+							: deviceRecords[i].driverName);
 						// Steps by the managed size of one record. InstalledDevice must match the
 						// native layout field for field, or every record after the first is read
 						// from the wrong offset.
-						ptrWalk = ptrWalk + sdevInDev;
+						ptrWalk = ptrWalk + recordSize;
 					}
 				}
 				catch (Exception ex)
@@ -392,34 +392,33 @@ namespace CalleVia.DataLinkAccess
 						//Gebe ggf. Bescheid, dass die Überprüfung begonnen wird.
 						if (string.IsNullOrEmpty(ppara.StatusText) == false)
 						{
-							EventArgs e = new EventArgs(EventDefinition.OperationMessage) { StringPara = ppara.StatusText };
-							myEventHandler(this, e);
+							myEventHandler(this, new EventArgs(EventDefinition.OperationMessage) { StringPara = ppara.StatusText });
 						}
 
 						paravalue = 0d;
 
 						// Only the first 4 or 8 bytes are decoded. Types without a case below
 						// (String, Byte) keep paravalue at 0.
-						byte[] temparray = new byte[24]; //grosse des Arrays egal, da nur auf die ersten unterschiedlich bytes getestet wird.
+						byte[] readBuffer = new byte[24]; //grosse des Arrays egal, da nur auf die ersten unterschiedlich bytes getestet wird.
 
 						///Lese Parser Wert
-						IsTraced = true;
-						if (deviceConnected && ReadSyncData(connection.Handle, ppara.ParaName, temparray, 1000) != -1)
+						IsReading = true;
+						if (deviceConnected && ReadSyncData(connection.Handle, ppara.ParaName, readBuffer, 1000) != -1)
 						{
-							IsTraced = false;
+							IsReading = false;
 							switch (ppara.ParaType)
 							{
 								case ECMParameterType.Int:
-									paravalue = BitConverter.ToInt32(temparray, 0);
+									paravalue = BitConverter.ToInt32(readBuffer, 0);
 									break;
 								case ECMParameterType.Uint:
-									paravalue = BitConverter.ToUInt32(temparray, 0);
+									paravalue = BitConverter.ToUInt32(readBuffer, 0);
 									break;
 								case ECMParameterType.Double:
-									paravalue = BitConverter.ToDouble(temparray, 0);
+									paravalue = BitConverter.ToDouble(readBuffer, 0);
 									break;
 								case ECMParameterType.Float:
-									paravalue = BitConverter.ToSingle(temparray, 0);
+									paravalue = BitConverter.ToSingle(readBuffer, 0);
 									break;
 							}
 
@@ -428,7 +427,7 @@ namespace CalleVia.DataLinkAccess
 								case CompareType.GreaterThan:
 									// ParaValue is parsed with the invariant culture, so a decimal
 									// point is expected. A FormatException leaves through the
-									// catch, which clears IsTraced and rethrows.
+									// catch, which clears IsReading and rethrows.
 									result = paravalue >
 											 double.Parse(ppara.ParaValue, CultureInfo.InvariantCulture);
 									break;
@@ -460,29 +459,27 @@ namespace CalleVia.DataLinkAccess
 							else if (string.IsNullOrEmpty(ppara.PassText) == false)
 							{
 								/// Gebe ggf. Bescheid, dass die Überprüfung fertig ist.
-								EventArgs paraValue
-									= new EventArgs(EventDefinition.OperationMessage) { StringPara = ppara.PassText };
-								myEventHandler(this, paraValue);
+								myEventHandler(this, new EventArgs(EventDefinition.OperationMessage) { StringPara = ppara.PassText });
 							}
 						}
 						else
 						{
-							IsTraced = false;
+							IsReading = false;
 							///Fehler! Keine Daten für Parameter bekommen!
 							//holePara-Fehlerinformation
 							if (deviceConnected)
 							{
 								ErrorInformation info = new ErrorInformation();
 								GetLastErrorInformation(ref info);
-								EventArgs e3 = new EventArgs(EventDefinition.DebugMessage) { EventDescription = StringTable.GetString(394), Source = OptionState.DataLinkAccess };
-								myEventHandler(this, e3);
+								EventArgs readFailed = new EventArgs(EventDefinition.DebugMessage) { EventDescription = StringTable.GetString(394), Source = OptionState.DataLinkAccess };
+								myEventHandler(this, readFailed);
 
 								// After a failed read the link counts as lost, so later reads
 								// return at once. The same EventArgs is raised a second time, now
 								// typed Disconnect.
 								deviceConnected = false;
-								e3.EventType = EventDefinition.Disconnect;
-								myEventHandler(this, e3);
+								readFailed.EventType = EventDefinition.Disconnect;
+								myEventHandler(this, readFailed);
 							}
 							message = ConfigLoader.GetInstance().TranslateMessage(StringTable.GetString(508));
 							result = false;
@@ -494,7 +491,7 @@ namespace CalleVia.DataLinkAccess
 			catch
 			{
 				// Clears the flag before rethrowing, so DisconnectDataLink does not wait forever.
-				IsTraced = false;
+				IsReading = false;
 				throw;
 			}
 		}
@@ -525,11 +522,11 @@ namespace CalleVia.DataLinkAccess
 				{
 					ErrorInformation info = new ErrorInformation();
 					GetLastErrorInformation(ref info);
-					EventArgs e4 = new EventArgs(EventDefinition.DebugMessage) { EventDescription = StringTable.GetString(576) + info.GetMessage(), Source = OptionState.DataLinkAccess };
-					myEventHandler(this, e4);
+					EventArgs readFailed = new EventArgs(EventDefinition.DebugMessage) { EventDescription = StringTable.GetString(576) + info.GetMessage(), Source = OptionState.DataLinkAccess };
+					myEventHandler(this, readFailed);
 					deviceConnected = false;
-					e4.EventType = EventDefinition.Disconnect;
-					myEventHandler(this, e4);
+					readFailed.EventType = EventDefinition.Disconnect;
+					myEventHandler(this, readFailed);
 				}
 			}
 			return tempResult;
@@ -553,18 +550,17 @@ namespace CalleVia.DataLinkAccess
 					{
 						// Strings need up to 1600 bytes. Numeric types use at most the first 8
 						// bytes.
-						byte[] tempstring = (para.ParaType == ECMParameterType.String) ? (new byte[1600]) : (new byte[8]);
+						byte[] readBuffer = (para.ParaType == ECMParameterType.String) ? (new byte[1600]) : (new byte[8]);
 						///Lese Parameter
-						IsTraced = true;
-						if (ReadSyncData(connection.Handle, para.ParaName, tempstring, 1000) == -1)
+						IsReading = true;
+						if (ReadSyncData(connection.Handle, para.ParaName, readBuffer, 1000) == -1)
 						{
-							IsTraced = false;
+							IsReading = false;
 							if (deviceConnected)
 							{
 								// Unlike the other overloads, a failed read here raises Disconnect
 								// directly and marks the link as lost.
-								EventArgs e4 = new EventArgs(EventDefinition.Disconnect) { EventDescription = ConfigLoader.GetInstance().TranslateMessage(StringTable.GetString(508)), Source = OptionState.DataLinkAccess };
-								myEventHandler(this, e4);
+								myEventHandler(this, new EventArgs(EventDefinition.Disconnect) { EventDescription = ConfigLoader.GetInstance().TranslateMessage(StringTable.GetString(508)), Source = OptionState.DataLinkAccess });
 
 								deviceConnected = false;
 							}
@@ -572,41 +568,41 @@ namespace CalleVia.DataLinkAccess
 						}
 						else
 						{
-							IsTraced = false;
+							IsReading = false;
 							switch (para.ParaType)
 							{
 								case ECMParameterType.String:
 									para.DisplayParaValue =
-									Encoding.ASCII.GetString(tempstring).Trim('\0');
+									Encoding.ASCII.GetString(readBuffer).Trim('\0');
 									break;
 
 								case ECMParameterType.Int:
 									// RestoreValue and the display both use the signed reading, so
 									// a stored -1 shows as -1.
-									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToInt32(tempstring, 0));
+									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToInt32(readBuffer, 0));
 									para.DisplayParaValue =
-									BitConverter.ToInt32(tempstring, 0)
+									BitConverter.ToInt32(readBuffer, 0)
 													.ToString(CultureInfo.InvariantCulture);
 									break;
 
 								case ECMParameterType.Uint:
-									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToUInt32(tempstring, 0));
+									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToUInt32(readBuffer, 0));
 									para.DisplayParaValue =
-									BitConverter.ToUInt32(tempstring, 0)
+									BitConverter.ToUInt32(readBuffer, 0)
 													.ToString(CultureInfo.InvariantCulture);
 									break;
 
 								case ECMParameterType.Double:
-									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToDouble(tempstring, 0));
+									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToDouble(readBuffer, 0));
 									para.DisplayParaValue =
-									BitConverter.ToDouble(tempstring, 0)
+									BitConverter.ToDouble(readBuffer, 0)
 													.ToString(CultureInfo.InvariantCulture);
 									break;
 
 								case ECMParameterType.Float:
-									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToSingle(tempstring, 0));
+									para.RestoreValue = BitConverter.GetBytes(BitConverter.ToSingle(readBuffer, 0));
 									para.DisplayParaValue =
-									BitConverter.ToSingle(tempstring, 0)
+									BitConverter.ToSingle(readBuffer, 0)
 													.ToString(CultureInfo.InvariantCulture);
 									break;
 							}
@@ -615,7 +611,7 @@ namespace CalleVia.DataLinkAccess
 					}
 					catch (Exception ex)
 					{
-						IsTraced = false;
+						IsReading = false;
 						myEventHandler(this, new EventArgs(EventDefinition.DebugMessage) { EventDescription = StringTable.GetString(650), ObjectPara = ex, Source = OptionState.Internal });
 					}
 				}
@@ -623,7 +619,7 @@ namespace CalleVia.DataLinkAccess
 			}
 			catch
 			{
-				IsTraced = false;
+				IsReading = false;
 				throw;
 			}
 		}
@@ -656,13 +652,13 @@ namespace CalleVia.DataLinkAccess
 			{
 				if (deviceConnected && para.ParaName.Length > 0)
 				{
-					byte[] tempstring = (para.ParaType == ECMParameterType.String) ? (new byte[1600]) : (new byte[8]);
+					byte[] readBuffer = (para.ParaType == ECMParameterType.String) ? (new byte[1600]) : (new byte[8]);
 					///Lese Parser Wert
-					IsTraced = true;
+					IsReading = true;
 					// A failed read here only raises a debug message. deviceConnected stays true.
-					if (ReadSyncData(connection.Handle, para.ParaName, tempstring, 1000) == -1)
+					if (ReadSyncData(connection.Handle, para.ParaName, readBuffer, 1000) == -1)
 					{
-						IsTraced = false;
+						IsReading = false;
 						//holePara-Fehlerinformation
 						ErrorInformation info = new ErrorInformation();
 						GetLastErrorInformation(ref info);
@@ -671,27 +667,27 @@ namespace CalleVia.DataLinkAccess
 					}
 					else
 					{
-						IsTraced = false;
+						IsReading = false;
 						switch (para.ParaType)
 						{
 							case ECMParameterType.String:
-								para.DisplayParaValue = Encoding.ASCII.GetString(tempstring).Trim('\0');
+								para.DisplayParaValue = Encoding.ASCII.GetString(readBuffer).Trim('\0');
 								break;
 							case ECMParameterType.Int:
-								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToInt32(tempstring, 0));
-								para.DisplayParaValue = BitConverter.ToInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToInt32(readBuffer, 0));
+								para.DisplayParaValue = BitConverter.ToInt32(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Uint:
-								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToUInt32(tempstring, 0));
-								para.DisplayParaValue = BitConverter.ToUInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToUInt32(readBuffer, 0));
+								para.DisplayParaValue = BitConverter.ToUInt32(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Double:
-								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToDouble(tempstring, 0));
-								para.DisplayParaValue = BitConverter.ToDouble(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToDouble(readBuffer, 0));
+								para.DisplayParaValue = BitConverter.ToDouble(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Float:
-								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToSingle(tempstring, 0));
-								para.DisplayParaValue = BitConverter.ToSingle(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								para.RestoreValue = BitConverter.GetBytes(BitConverter.ToSingle(readBuffer, 0));
+								para.DisplayParaValue = BitConverter.ToSingle(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 						}
 					}
@@ -701,7 +697,7 @@ namespace CalleVia.DataLinkAccess
 			}
 			catch
 			{
-				IsTraced = false;
+				IsReading = false;
 				throw;
 			}
 		}
@@ -722,12 +718,12 @@ namespace CalleVia.DataLinkAccess
 			{
 				if (deviceConnected && paraName.Length > 0)
 				{
-					byte[] tempstring = (paraType == ECMParameterType.String) ? (new byte[1600]) : (new byte[8]);
+					byte[] readBuffer = (paraType == ECMParameterType.String) ? (new byte[1600]) : (new byte[8]);
 					///Lese Parameter
-					IsTraced = true;
-					if (ReadSyncData(connection.Handle, paraName, tempstring, 1000) == -1)
+					IsReading = true;
+					if (ReadSyncData(connection.Handle, paraName, readBuffer, 1000) == -1)
 					{
-						IsTraced = false;
+						IsReading = false;
 						//holePara-Fehlerinformation
 						ErrorInformation info = new ErrorInformation();
 						GetLastErrorInformation(ref info);
@@ -736,30 +732,29 @@ namespace CalleVia.DataLinkAccess
 					}
 					else
 					{
-						IsTraced = false;
+						IsReading = false;
 						switch (paraType)
 						{
 							case ECMParameterType.String:
-								value = Encoding.ASCII.GetString(tempstring).Trim('\0');
+								value = Encoding.ASCII.GetString(readBuffer).Trim('\0');
 								break;
 							case ECMParameterType.Int:
-								value = BitConverter.ToInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								value = BitConverter.ToInt32(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Uint:
-								value = BitConverter.ToUInt32(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								value = BitConverter.ToUInt32(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Double:
-								value = BitConverter.ToDouble(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								value = BitConverter.ToDouble(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Float:
-								value = BitConverter.ToSingle(tempstring, 0).ToString(CultureInfo.InvariantCulture);
+								value = BitConverter.ToSingle(readBuffer, 0).ToString(CultureInfo.InvariantCulture);
 								break;
 							case ECMParameterType.Byte:
 								// Byte yields the lowest byte of the first four as a boxed byte.
 								// All other cases yield a string. Types without a case leave value
 								// untouched.
-								var lByteArr = BitConverter.GetBytes(BitConverter.ToInt32(tempstring, 0));
-								value = lByteArr[0];
+								value = BitConverter.GetBytes(BitConverter.ToInt32(readBuffer, 0))[0];
 								break;
 						}
 					}
@@ -769,7 +764,7 @@ namespace CalleVia.DataLinkAccess
 			}
 			catch
 			{
-				IsTraced = false;
+				IsReading = false;
 				throw;
 			}
 		}
@@ -895,7 +890,7 @@ namespace CalleVia.DataLinkAccess
 			///Start write operation
 			byte[] inputdata = new byte[1];
 			// A one-byte array is passed with a size of 0. A return value of 0 means success.
-			return (ExecuteOperation2(connection.Handle, StringTable.GetString(848), inputdata, 0) == 0);
+			return (NativeExecuteOperation(connection.Handle, StringTable.GetString(848), inputdata, 0) == 0);
 		}
 
 
@@ -915,7 +910,7 @@ namespace CalleVia.DataLinkAccess
 
 			// The size argument is the length of operationArguments, 0 when there are none. A
 			// return value of 0 means success.
-			return (ExecuteOperation2(connection.Handle, operation, operationArguments, (operationArguments == null) ? 0u : (uint)operationArguments.Length) == 0);
+			return (NativeExecuteOperation(connection.Handle, operation, operationArguments, (operationArguments == null) ? 0u : (uint)operationArguments.Length) == 0);
 		}
 
 
