@@ -247,160 +247,92 @@ namespace TestConfigLoader
                         }
                     }
                     xmlNodeList = document.SelectNodes("BBTScript/TestSequence");
-                    foreach (XmlNode xmlNode2 in xmlNodeList)
+                    foreach (XmlNode sequenceNode in xmlNodeList)
                     {
-                        if (xmlNode2.HasChildNodes)
+                        if (sequenceNode.HasChildNodes)
                         {
                             SELVENIXTestModel selveNixTestModel = new SELVENIXTestModel();
-                            foreach (XmlNode xmlNode3 in xmlNode2.ChildNodes)
+                            foreach (XmlNode elementNode in sequenceNode.ChildNodes)
                             {
-                                string nodeName;
-                                if ((nodeName = xmlNode3.Name) != null)
+                                // Element names not listed below are ignored.
+                                switch (elementNode.Name)
                                 {
-                                    Dictionary<string, int> dictionary = new Dictionary<string, int>(13)
-                                    {
+                                    case "testID":
+                                        selveNixTestModel.TestID = elementNode.InnerText;
+                                        break;
+                                    case "description":
+                                        // Text elements hold message keys, not display text.
+                                        // An unknown key yields an empty string.
+                                        selveNixTestModel.ButtonText = LookupMessage(elementNode.InnerText);
+                                        break;
+                                    case "name":
+                                        selveNixTestModel.TestName = LookupMessage(elementNode.InnerText);
+                                        break;
+                                    case "productSupported":
+                                        // Entries are not trimmed: "A, B" gives "A" and " B".
+                                        selveNixTestModel.ProductSupported = elementNode.InnerText.Split(new char[] { ',' });
+                                        break;
+                                    case "testDescription":
+                                        selveNixTestModel.TestDescription = LookupMessage(elementNode.InnerText);
+                                        break;
+                                    case "testInstruction":
+                                        selveNixTestModel.TestInstruction = LookupMessage(elementNode.InnerText);
+                                        break;
+                                    case "testWarning":
+                                        selveNixTestModel.TestWarning = LookupMessage(elementNode.InnerText);
+                                        break;
+                                    case "faultCodeList":
+                                        selveNixTestModel.SetFaultCodeList(elementNode.InnerText);
+                                        break;
+                                    case "dropDownList":
+                                        if (elementNode.HasChildNodes)
                                         {
-                                            "testID",
-                                            0
-                                        },
-                                        {
-                                            "description",
-                                            1
-                                        },
-                                        {
-                                            "name",
-                                            2
-                                        },
-                                        {
-                                            "productSupported",
-                                            3
-                                        },
-                                        {
-                                            "testDescription",
-                                            4
-                                        },
-                                        {
-                                            "testInstruction",
-                                            5
-                                        },
-                                        {
-                                            "testWarning",
-                                            6
-                                        },
-                                        {
-                                            "faultCodeList",
-                                            7
-                                        },
-                                        {
-                                            "dropDownList",
-                                            8
-                                        },
-                                        {
-                                            "EDMInfo",
-                                            9
-                                        },
-                                        {
-                                            "VehicleCheck",
-                                            10
-                                        },
-                                        {
-                                            "SystemCheck",
-                                            11
-                                        },
-                                        {
-                                            "VSCPrecondition",
-                                            12
+                                            foreach (XmlNode optionNode in elementNode.ChildNodes)
+                                            {
+                                                selveNixTestModel.DropDownList.Add(LookupMessage(optionNode.Attributes["name"].Value));
+                                            }
                                         }
-                                    };
-                                    int value;
-                                    // Element names not in the table are ignored.
-                                    if (dictionary.TryGetValue(nodeName, out value))
-                                    {
-                                        switch (value)
+                                        break;
+                                    case "EDMInfo":
+                                        if (elementNode.HasChildNodes)
                                         {
-                                            case 0:
-                                                selveNixTestModel.TestID = xmlNode3.InnerText;
-                                                break;
-                                            case 1:
-                                                // Text elements hold message keys, not display text.
-                                                // An unknown key yields an empty string.
-                                                selveNixTestModel.ButtonText = LookupMessage(xmlNode3.InnerText);
-                                                break;
-                                            case 2:
-                                                selveNixTestModel.TestName = LookupMessage(xmlNode3.InnerText);
-                                                break;
-                                            case 3:
-                                                // Entries are not trimmed: "A, B" gives "A" and "
-                                                // B".
-                                                selveNixTestModel.ProductSupported = xmlNode3.InnerText.Split(new char[] { ',' });
-                                                break;
-                                            case 4:
-                                                selveNixTestModel.TestDescription = LookupMessage(xmlNode3.InnerText);
-                                                break;
-                                            case 5:
-                                                selveNixTestModel.TestInstruction = LookupMessage(xmlNode3.InnerText);
-                                                break;
-                                            case 6:
-                                                selveNixTestModel.TestWarning = LookupMessage(xmlNode3.InnerText);
-                                                break;
-                                            case 7:
-                                                selveNixTestModel.SetFaultCodeList(xmlNode3.InnerText);
-                                                break;
-                                            case 8:
-                                                if (xmlNode3.HasChildNodes)
+                                            foreach (XmlNode edmNode in elementNode.ChildNodes)
+                                            {
+                                                if (edmNode.Name == "Parameter")
                                                 {
-                                                    foreach (XmlNode xmlNode4 in xmlNode3.ChildNodes)
-                                                    {
-                                                        selveNixTestModel.DropDownList.Add(LookupMessage(xmlNode4.Attributes["name"].Value));
-                                                    }
+                                                    selveNixTestModel.EDMParaList = edmNode.InnerText.Split(new char[] { ',' });
                                                 }
-                                                break;
-                                            case 9:
-                                                if (xmlNode3.HasChildNodes)
+                                                else if (edmNode.Name == "Outfile")
                                                 {
-                                                    foreach (XmlNode xmlNode5 in xmlNode3.ChildNodes)
-                                                    {
-                                                        string childName;
-                                                        if ((childName = xmlNode5.Name) != null)
-                                                        {
-                                                            if (childName == "Parameter")
-                                                            {
-                                                                selveNixTestModel.EDMParaList = xmlNode5.InnerText.Split(new char[] { ',' });
-                                                            }
-                                                            else if (childName == "Outfile")
-                                                            {
-                                                                // Example: Outfile "Run" gives the application base
-                                                                // directory followed by "\data\Run".
-                                                                selveNixTestModel.EdmOutputFilePrefix = AppDomain.CurrentDomain.BaseDirectory + "\\data\\" + xmlNode5.InnerText;
-                                                            }
-                                                        }
-                                                    }
+                                                    // Example: Outfile "Run" gives the application base
+                                                    // directory followed by "\data\Run".
+                                                    selveNixTestModel.EdmOutputFilePrefix = AppDomain.CurrentDomain.BaseDirectory + "\\data\\" + edmNode.InnerText;
                                                 }
-                                                break;
-                                            case 10:
-                                            // Both check kinds become ECMTestStep steps, appended
-                                            // in document order together with the precondition
-                                            // steps.
-                                            case 11:
-                                                if (xmlNode3.HasChildNodes)
-                                                {
-                                                    foreach (XmlNode xmlNode6 in xmlNode3.ChildNodes)
-                                                    {
-                                                        selveNixTestModel.AddStep(ecmStepFactory.CreateTestStep(xmlNode6));
-                                                    }
-                                                }
-                                                break;
-                                            case 12:
-                                                if (xmlNode3.HasChildNodes)
-                                                {
-                                                    foreach (XmlNode xmlNode7 in xmlNode3.ChildNodes)
-                                                    {
-                                                        selveNixTestModel.AddStep(preconditionFactory.CreateTestStep(xmlNode7));
-                                                    }
-                                                }
-                                                break;
+                                            }
                                         }
-                                    }
+                                        break;
+                                    case "VehicleCheck":
+                                    // Both check kinds become ECMTestStep steps, appended
+                                    // in document order together with the precondition
+                                    // steps.
+                                    case "SystemCheck":
+                                        if (elementNode.HasChildNodes)
+                                        {
+                                            foreach (XmlNode checkNode in elementNode.ChildNodes)
+                                            {
+                                                selveNixTestModel.AddStep(ecmStepFactory.CreateTestStep(checkNode));
+                                            }
+                                        }
+                                        break;
+                                    case "VSCPrecondition":
+                                        if (elementNode.HasChildNodes)
+                                        {
+                                            foreach (XmlNode preconditionNode in elementNode.ChildNodes)
+                                            {
+                                                selveNixTestModel.AddStep(preconditionFactory.CreateTestStep(preconditionNode));
+                                            }
+                                        }
+                                        break;
                                 }
                             }
                             GetTestModels().Add(selveNixTestModel);
@@ -434,8 +366,8 @@ namespace TestConfigLoader
             {
                 using (StreamReader streamReader = new StreamReader(fileStream))
                 {
-                    int num = 0;
-                    while (num < 10)
+                    int attempts = 0;
+                    while (attempts < 10)
                     {
                         // Rewinds so each attempt reads the file from the start.
                         fileStream.Position = 0L;
@@ -456,12 +388,12 @@ namespace TestConfigLoader
                         catch (Exception exp)
                         {
                             AsyncLogger.GetInstance().Log(exp.Message, OptionState.None, null);
-                            num++;
+                            attempts++;
                         }
                     }
                     // Reaching 10 means every attempt failed, because a successful parse breaks
                     // out with a lower count.
-                    if (num == 10)
+                    if (attempts == 10)
                     {
                         xmlDocument = null;
                         AsyncLogger.GetInstance().Log("Failed to Open " + fileName, OptionState.None, null);
@@ -490,22 +422,22 @@ namespace TestConfigLoader
                         {
                             if (xmlNode.Attributes != null)
                             {
-                                string value = xmlNode.Attributes["name"].Value;
-                                if (!GetSystemConfig().ProductID.ContainsKey(value))
+                                string productName = xmlNode.Attributes["name"].Value;
+                                if (!GetSystemConfig().ProductID.ContainsKey(productName))
                                 {
-                                    GetSystemConfig().ProductID.Add(value, new ProductIDInfo());
+                                    GetSystemConfig().ProductID.Add(productName, new ProductIDInfo());
                                     if (xmlNode.HasChildNodes)
                                     {
-                                        foreach (XmlNode xmlNode2 in xmlNode.ChildNodes)
+                                        foreach (XmlNode phaseNode in xmlNode.ChildNodes)
                                         {
                                             // Nodes without attributes, such as text or comments,
                                             // are skipped.
-                                            if (xmlNode2.Attributes != null)
+                                            if (phaseNode.Attributes != null)
                                             {
                                                 // A non-integer phaseNumber throws FormatException,
                                                 // so the load returns false with the earlier
                                                 // products kept.
-                                                GetSystemConfig().ProductID[value].Calibration.Add(new CalibrationPhase(int.Parse(xmlNode2.Attributes["phaseNumber"].Value, CultureInfo.InvariantCulture), xmlNode2.Attributes["configFile"].Value));
+                                                GetSystemConfig().ProductID[productName].Calibration.Add(new CalibrationPhase(int.Parse(phaseNode.Attributes["phaseNumber"].Value, CultureInfo.InvariantCulture), phaseNode.Attributes["configFile"].Value));
                                             }
                                         }
                                     }
