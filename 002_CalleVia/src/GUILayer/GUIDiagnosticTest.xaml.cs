@@ -232,7 +232,7 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                AsyncLogger.GetInstance().Log("EM_CreateGUIClass", default(OptionState), ex);
+                AsyncLogger.GetInstance().Log("EM_CreateGUIClass", OptionState.None, ex);
             }
         }
 
@@ -298,12 +298,11 @@ namespace CalleVia.GUILayer
         /// <param name="aCaption">Additional text for the message box</param>
         private void ShowMessage(string aMessage, string aCaption = "")
         {
-            EventArgs eMessage = new EventArgs(EventDefinition.ShowMessageBox)
+            SendEvent(this, new EventArgs(EventDefinition.ShowMessageBox)
             {
                 EventDescription = aMessage,
                 StringPara = aCaption
-            };
-            SendEvent(this, eMessage);
+            });
         }
 
         /// <summary>
@@ -325,13 +324,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "EM_InitDiag", 
                     ObjectPara = ex, 
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
 
             }
         }
@@ -357,13 +355,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "EM_InitDiag",
                     ObjectPara = ex,
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
 
             }
         }
@@ -384,13 +381,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "EM_InitDiag",
                     ObjectPara = ex,
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
 
             }
         }
@@ -417,13 +413,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "EM_UpdateGuiElements",
                     ObjectPara = ex,
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
             }
         }
         
@@ -457,13 +452,12 @@ namespace CalleVia.GUILayer
                         }
                         catch (Exception ex)
                         {
-                            EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                            SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                             {
                                 EventDescription = "EM_PollingThreadRun",
                                 ObjectPara = ex,
-                                Source = default(OptionState)
-                            };
-                            SendEvent(this, eMessage);
+                                Source = OptionState.None
+                            });
                         }
                     }
 
@@ -472,13 +466,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "EM_PollingThreadStop",
                     ObjectPara = ex,
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
             }
         }
 
@@ -512,13 +505,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "EM_PollingThreadStop",
                     ObjectPara = ex,
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
             }
         }
 
@@ -547,10 +539,10 @@ namespace CalleVia.GUILayer
 
         private void RunPreconditions()
         {
-            string GetFaultText = string.Empty;
+            string FaultText = string.Empty;
 
             //Check the test conditions;
-            if (DataLinkAccess.DataLinkAccess.Instance.TestPreconditionsMet(mDiagnosticTest.PreconditionParaList, ref GetFaultText, true) &&
+            if (DataLinkAccess.DataLinkAccess.Instance.TestPreconditionsMet(mDiagnosticTest.PreconditionParaList, ref FaultText, true) &&
                 (!FaultCodeModel.Instance.FaultViolation))
             {
                 foreach (PreconditionParameter check in mDiagnosticTest.PreconditionParaList)
@@ -568,7 +560,7 @@ namespace CalleVia.GUILayer
             else
             {
                 mDiagnosticTest.CurrentState = TestState.Abort;
-                mMessageQueue.Enqueue(GetFaultText, MessageKind.Error);
+                mMessageQueue.Enqueue(FaultText, MessageKind.Error);
             }
         }
 
@@ -652,12 +644,12 @@ namespace CalleVia.GUILayer
         private void RunStartEDM()
         {
             //Read in the ID and append it to the name
-            object ProcessED = string.Empty;
-            DataLinkAccess.DataLinkAccess.Instance.ReadParameter(Definitions.EngineDataID, ECMParameterType.Int, ref ProcessED);
+            object engineDataId = string.Empty;
+            DataLinkAccess.DataLinkAccess.Instance.ReadParameter(Definitions.EngineDataID, ECMParameterType.Int, ref engineDataId);
             mOutputDataFileNamePrefix = mDiagnosticTest.EdmOutputFilePrefix + ConfigLoader.BuildTimestampedPath();
             // The placeholder Definitions.PacnId in the prefix is replaced with the engine data ID
             // read from the controller.
-            mOutputDataFileNamePrefix = mOutputDataFileNamePrefix.Replace(Definitions.PacnId, ProcessED.ToString());
+            mOutputDataFileNamePrefix = mOutputDataFileNamePrefix.Replace(Definitions.PacnId, engineDataId.ToString());
 
             if (DataLinkAccess.DataLinkAccess.Instance.StartEDMEvent(mDiagnosticTest.EDMParaList, mOutputDataFileNamePrefix))
             {
@@ -821,7 +813,7 @@ namespace CalleVia.GUILayer
             //Send out last minute status message so the user knows why the test was aborted
             mDebugMessage.EventDescription = ConfigLoader.GetInstance().TranslateMessage("EM_PollingThreadRun") + " " + mMessageQueue.GetLastErrorText();
             mDebugMessage.ObjectPara = new Exception();
-            mDebugMessage.Source = default(OptionState);
+            mDebugMessage.Source = OptionState.None;
             SendEvent(this, mDebugMessage);
 
             //Checking communication is complete and stop
@@ -936,13 +928,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "Exception in Testing",
                     ObjectPara = ex,
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
             }
         }
 
@@ -1009,33 +1000,33 @@ namespace CalleVia.GUILayer
                     // gives dir DS file DS a DS b DS.
                     Parameters.Insert(0, ConfigLoader.GetSecondaryDataRoot() + Definitions.EDMName);
                     Parameters.Insert(1, mOutputDataFileName);
-                    ProgramLaunch Async = new ProgramLaunch()
+                    ProgramLaunch launch = new ProgramLaunch()
                     {
                         FileName = operation.ParaName,
                         Arguments = Parameters.Aggregate(String.Empty, (x, y) => x + y + Definitions.DoubleSpace)
                     };
 
-                    if (operation.ParaType == CalleVia.DataModel.ECMParameterType.Async)
+                    if (operation.ParaType == ECMParameterType.Async)
                     {
                         // Only one async operation is tracked at a time; a second one replaces the
                         // first before it reports. The step itself counts as passed right away,
                         // and a later failure stops the test through mExecutingTests.
                         mAsyncOperation = operation;
-                        System.Threading.ThreadPool.QueueUserWorkItem(RunProcessAsync, Async);
+                        System.Threading.ThreadPool.QueueUserWorkItem(RunProcessAsync, launch);
                     }
                     else
                     {
                         // Zero means pass, and the code is used to select the fail text.
-                        FailCode = RunProcess(Async);
+                        FailCode = RunProcess(launch);
                         Results = (FailCode == 0);
                     }
                     break;
                 case TestStepOperation.Compare:
-                    object j = null;
-                    if (DataLinkAccess.DataLinkAccess.Instance.ReadParameter(operation.ParaName, operation.ParaType, ref j))
+                    object readValue = null;
+                    if (DataLinkAccess.DataLinkAccess.Instance.ReadParameter(operation.ParaName, operation.ParaType, ref readValue))
                     {
                         //Fixed Point
-                        Results = CompareTest(operation, System.Convert.ToDouble(j, CultureInfo.InvariantCulture));
+                        Results = CompareTest(operation, System.Convert.ToDouble(readValue, CultureInfo.InvariantCulture));
 
                         // FailCode is still 0 here, so the fail text for code 0 is used.
                         if (!Results && !string.IsNullOrEmpty(operation.GetFailText(FailCode)))
@@ -1052,13 +1043,12 @@ namespace CalleVia.GUILayer
                     break;
                 default:
 
-                    EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                    SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                     {
                         EventDescription = "Exception in Testing",
                         ObjectPara = new Exception("Error with test options " + operation.Operation),
-                        Source = default(OptionState)
-                    };
-                    SendEvent(this, eMessage);
+                        Source = OptionState.None
+                    });
                     break;
             }
 
@@ -1107,22 +1097,20 @@ namespace CalleVia.GUILayer
         /// <summary>
         /// Run test operation for comparing.
         /// </summary>
-        /// <param name="e">The test step.</param>
-        /// <param name="aECMParameter">The value read from the ECM.</param>
+        /// <param name="step">The test step.</param>
+        /// <param name="value">The value read from the ECM.</param>
         /// <returns></returns>
-        private bool CompareTest(ECMTestStep e, double aECMParameter)
+        private bool CompareTest(ECMTestStep step, double value)
         {
             bool result = false;
             try
             {
-                //SignedInt
-                double value = aECMParameter;
                 // The limit is always parsed with the invariant culture, so a decimal point is
                 // expected. A limit that does not parse, or an unknown compare type, fails the
                 // comparison.
-                double limit = double.Parse(e.ParaValue, CultureInfo.InvariantCulture);
+                double limit = double.Parse(step.ParaValue, CultureInfo.InvariantCulture);
 
-                switch (e.Compare)
+                switch (step.Compare)
                 {
                     case CompareType.GreaterThan:
                         result = (value > limit);
@@ -1228,16 +1216,16 @@ namespace CalleVia.GUILayer
 
                         // Only the first line is used. "Not found" gives -1, "finished" leaves 0,
                         // and anything else is read as an integer result code.
-                        string LastLine = File.ReadAllLines(CapturePath)[0];
-                        if (LastLine.Contains(Definitions.ScriptFilesNotFound))
+                        string FirstLine = File.ReadAllLines(CapturePath)[0];
+                        if (FirstLine.Contains(Definitions.ScriptFilesNotFound))
                         {
                             // no script available
                             mMessageQueue.Enqueue(ConfigLoader.GetInstance().TranslateMessage("USER_NoScript"), MessageKind.Operation);
                             Results = -1;
                         }
-                        else if (!LastLine.Contains(Definitions.ScriptFilesFinished))
+                        else if (!FirstLine.Contains(Definitions.ScriptFilesFinished))
                         {
-                            Results = int.Parse(LastLine, CultureInfo.InvariantCulture);
+                            Results = int.Parse(FirstLine, CultureInfo.InvariantCulture);
                         }
 
                         File.Delete(CapturePath);
@@ -1249,13 +1237,12 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                EventArgs eMessage = new EventArgs(EventDefinition.DebugMessage)
+                SendEvent(this, new EventArgs(EventDefinition.DebugMessage)
                 {
                     EventDescription = "EM_ExecuteDIAG",
                     ObjectPara = ex,
-                    Source = default(OptionState)
-                };
-                SendEvent(this, eMessage);
+                    Source = OptionState.None
+                });
                 Results = -1;
             }
 
@@ -1266,8 +1253,8 @@ namespace CalleVia.GUILayer
         /// communicate the Status changes to GUI
         /// </summary>
         /// <param name="aMessage"> message to be updated to GUI</param>
-        /// <param name="result"> also send the message as operation message</param>
-        internal void SetTestStatus(string aMessage, bool result)
+        /// <param name="sendOperationMessage"> also send the message as operation message</param>
+        internal void SetTestStatus(string aMessage, bool sendOperationMessage)
         {
             // TestStatus is bound to the status text. The operation event is raised only for
             // Operation messages.
@@ -1275,7 +1262,7 @@ namespace CalleVia.GUILayer
 
             if (SendEvent != null)
             {
-                if (result)
+                if (sendOperationMessage)
                 {
                     mOperationMessage.StringPara = aMessage;
                     SendEvent(this, mOperationMessage);

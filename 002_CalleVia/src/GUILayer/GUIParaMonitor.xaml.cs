@@ -31,7 +31,7 @@ namespace CalleVia.GUILayer
             }
             catch (Exception ex)
             {
-                AsyncLogger.GetInstance().Log(Strings.ECMOperationCalledProcessFailed("QueryAllParameters"), default(OptionState), ex);
+                AsyncLogger.GetInstance().Log(Strings.ECMOperationCalledProcessFailed("QueryAllParameters"), OptionState.None, ex);
             }
         }
 
@@ -94,7 +94,7 @@ namespace CalleVia.GUILayer
                 {
                     // On any error, monitoring stops and the link is released so other users are
                     // not blocked; the thread idles until StartParaMonitor runs again.
-                    AsyncLogger.GetInstance().Log(Strings.ECMOperationCalledProcessFailed("QueryAllParameters"), default(OptionState), ex);
+                    AsyncLogger.GetInstance().Log(Strings.ECMOperationCalledProcessFailed("QueryAllParameters"), OptionState.None, ex);
                     MonitorFlag = false;
                     DataLinkAccess.DataLinkAccess.Instance.PollingLock = false;
                 }
