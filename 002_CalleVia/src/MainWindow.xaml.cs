@@ -287,14 +287,12 @@ namespace CalleVia
 
         private void Connect(object deviceIndex)
         {
-            Action action;
-
-            action = delegate()
+            Action action = delegate()
             {
-                var slaveThread = new BackgroundWorker();
+                var connectWorker = new BackgroundWorker();
                 try
                 {
-                    slaveThread.DoWork += delegate
+                    connectWorker.DoWork += delegate
                     {
                         try
                         {
@@ -308,10 +306,10 @@ namespace CalleVia
                             // disconnects, and a failed match also disconnects and reports.
                             bool connectSuccess = true;
 
-                            string errorMsg1 = string.Empty;
-                            string errorMsg2 = string.Empty;
+                            string errorMessage = string.Empty;
+                            string logMessage = string.Empty;
 
-                            string returnValue = string.Empty;
+                            string matchedProductId = string.Empty;
 
                             if (!IsConnected)
                             {
@@ -325,27 +323,27 @@ namespace CalleVia
                                     {
                                         productIdentification = productID.ToString();
 
-                                        foreach (string var in ConfigLoader.GetInstance().GetProductIds())
+                                        foreach (string productId in ConfigLoader.GetInstance().GetProductIds())
                                         {
                                             // The first configured id found anywhere in the read
                                             // string wins, so list order matters. With ids "AB"
                                             // then "AB12", a module reporting "XAB12" matches
                                             // "AB".
-                                            if (productIdentification.IndexOf(var, StringComparison.Ordinal) != -1)
+                                            if (productIdentification.IndexOf(productId, StringComparison.Ordinal) != -1)
                                             {
-                                                returnValue = var;
+                                                matchedProductId = productId;
                                                 break;
                                             }
                                         }
                                     }
 
                                     //step2: find a matching cbf
-                                    if (!String.IsNullOrEmpty(returnValue))
+                                    if (!String.IsNullOrEmpty(matchedProductId))
                                     {
                                         // From here on the matched configured id stands in for the
                                         // full string read from the module; SetConfigFilePath
                                         // receives this shorter id.
-                                        productIdentification = returnValue;
+                                        productIdentification = matchedProductId;
 
                                         string cbfName = string.Empty;
 
@@ -383,7 +381,7 @@ namespace CalleVia
                                             {
                                                 // The reopen failed: the teardown below closes the
                                                 // link and says that it could not be opened.
-                                                errorMsg1 = ConfigLoader.GetInstance().TranslateMessage("jkli89u97puio");
+                                                errorMessage = ConfigLoader.GetInstance().TranslateMessage("jkli89u97puio");
                                             }
                                             else
                                             {
@@ -413,15 +411,15 @@ namespace CalleVia
                                         }
                                         else
                                         {
-                                            errorMsg2 = ConfigLoader.GetInstance().TranslateMessage("7j743ry437h");
+                                            logMessage = ConfigLoader.GetInstance().TranslateMessage("7j743ry437h");
                                             // A null key concatenates as an empty string.
-                                            errorMsg1 = productKey + "\n" + ConfigLoader.GetInstance().TranslateMessage("9udhfg83r");
+                                            errorMessage = productKey + "\n" + ConfigLoader.GetInstance().TranslateMessage("9udhfg83r");
                                         }
                                     }
                                     else
                                     {
-                                        errorMsg2 = ConfigLoader.GetInstance().TranslateMessage("7j743ry437h");
-                                        errorMsg1 = ConfigLoader.GetInstance().TranslateMessage("dsf34g834gh");
+                                        logMessage = ConfigLoader.GetInstance().TranslateMessage("7j743ry437h");
+                                        errorMessage = ConfigLoader.GetInstance().TranslateMessage("dsf34g834gh");
                                     }
                                 }
                                 else
@@ -440,20 +438,20 @@ namespace CalleVia
                                     this.GUIParameterMonitorTable.StopParaMonitor();
                                     this.tbProductID.Text = "";
                                     AddMessageToSystemLog(DataLinkAccess.DataLinkAccess.Instance.DisconnectDataLink() ? ConfigLoader.GetInstance().TranslateMessage("4vgsvkn43cs") : ConfigLoader.GetInstance().TranslateMessage("fsdfdeghdf"));
-                                    this.tabControl1SelectionRemoveDiagnosticThread(ConfigLoader.GetInstance().TranslateMessage("tryvnfgf"));
+                                    this.SetStatusOfTestTabs(ConfigLoader.GetInstance().TranslateMessage("tryvnfgf"));
                                     IsConnected = false;
 
                                     //clear fault code
                                     sGUIFaultCodeTable.ClearFaults();
 
-                                    if (!String.IsNullOrEmpty(errorMsg2))
+                                    if (!String.IsNullOrEmpty(logMessage))
                                     {
-                                        AddMessageToSystemLog(errorMsg2);
+                                        AddMessageToSystemLog(logMessage);
                                     }
 
-                                    if (!String.IsNullOrEmpty(errorMsg1))
+                                    if (!String.IsNullOrEmpty(errorMessage))
                                     {
-                                        ShowMessageBox(errorMsg1);
+                                        ShowMessageBox(errorMessage);
                                     }
 
                                     if (this.tabControl1 != null)
@@ -484,18 +482,18 @@ namespace CalleVia
                         }
                     };
 
-                    slaveThread.RunWorkerCompleted += delegate
+                    connectWorker.RunWorkerCompleted += delegate
                     {
                         ShowOverlay = false;
                     };
 
-                    slaveThread.RunWorkerAsync();
+                    connectWorker.RunWorkerAsync();
                 }
                 finally
                 {
-                    if (slaveThread != null)
+                    if (connectWorker != null)
                     {
-                        slaveThread.Dispose();
+                        connectWorker.Dispose();
                     }
                 }
             };
@@ -523,7 +521,7 @@ namespace CalleVia
 
                 if (currentTabItem != null && currentTabItem.Content is GUIDiagnosticTest)
                 {
-                    subTestItem = this.tabControl1.Items[tabIndex] as TabItem;
+                    subTestItem = currentTabItem;
                 }
             }
 
@@ -541,10 +539,10 @@ namespace CalleVia
             }
 
             // Every test tab gets SetTestStatus with false, not just the selected one.
-            tabControl1SelectionRemoveDiagnosticThread(ConfigLoader.GetInstance().TranslateMessage("vgnmadsrf7"));
+            SetStatusOfTestTabs(ConfigLoader.GetInstance().TranslateMessage("vgnmadsrf7"));
         }
 
-        private void tabControl1SelectionRemoveDiagnosticThread(string newTabIndex)
+        private void SetStatusOfTestTabs(string statusText)
         {
             foreach (var item in this.tabControl1.Items)
             {
@@ -552,11 +550,11 @@ namespace CalleVia
 
                 if (currentItem != null && currentItem.Content is GUIDiagnosticTest)
                 {
-                    GUIDiagnosticTest guitest = (item as TabItem).Content as GUIDiagnosticTest;
+                    GUIDiagnosticTest guitest = currentItem.Content as GUIDiagnosticTest;
 
                     if (guitest != null)
                     {
-                        guitest.SetTestStatus(newTabIndex, false);
+                        guitest.SetTestStatus(statusText, false);
                     }
                 }
             }
@@ -568,7 +566,7 @@ namespace CalleVia
             // and a colon.
             this.tbSystemLog.Dispatcher.Invoke(new Action(delegate
             {
-                this.tbSystemLog.Text = this.tbSystemLog.Text + System.DateTime .Now.ToString("yyyy/MM/dd HH:mm:ss: ") + msg + "\n";
+                this.tbSystemLog.Text = this.tbSystemLog.Text + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss: ") + msg + "\n";
                 this.svSystemlog.ScrollToBottom();
             }));
         }

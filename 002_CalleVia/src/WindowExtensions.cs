@@ -30,7 +30,7 @@ namespace CalleVia
             var systemMenu = GetSystemMenu(windowHandle, false);
             // Graying the Close item in the system menu also disables the title-bar close button.
             EnableMenuItem(systemMenu, SC_CLOSE, MF_GRAYED);
-            }
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void EnableCloseButton(this Window window)
@@ -39,6 +39,6 @@ namespace CalleVia
             // False returns the live menu, so this undoes the graying above.
             var systemMenu = GetSystemMenu(windowHandle, false);
             EnableMenuItem(systemMenu, SC_CLOSE, MF_ENABLED);
-            }
         }
     }
+}

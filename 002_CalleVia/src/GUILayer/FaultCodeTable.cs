@@ -315,27 +315,27 @@ namespace CalleVia.GUILayer
                     // gives records at 0, 12 and 24.
                     for (int i = 0; i < numberOfBytesReturned; i += 12)
                     {
-                        FaultCodeInfo cTempFault = new FaultCodeInfo(
+                        FaultCodeInfo readFault = new FaultCodeInfo(
                                                                         BitConverter.ToInt32(faultCodeBuffer, i),
                                                                         BitConverter.ToInt32(faultCodeBuffer, i + 4),
                                                                         faultCodeBuffer[i + 8]
                                                                     );
                         // Find if the code has been existed
-                        FaultCodeInfo cus = FaultCodeList.FirstOrDefault(code => code.FaultCode == cTempFault.FaultCode);
+                        FaultCodeInfo existingFault = FaultCodeList.FirstOrDefault(code => code.FaultCode == readFault.FaultCode);
                         
                         // Code found.
-                        if (cus != null)
+                        if (existingFault != null)
                         {
                             // Detect if needs an update
-                            if (cus.IsFaultCodeChanged(cTempFault))
+                            if (existingFault.IsFaultCodeChanged(readFault))
                             {
                                 // The existing object is updated in place and moved to the front,
                                 // so its identity in the list is kept.
-                                cus.SetFaultCode(cTempFault);
+                                existingFault.SetFaultCode(readFault);
                                 
                                 // Taking the changed object to the head.
-                                FaultCodeList.Remove(cus);
-                                FaultCodeList.Insert(0, cus);
+                                FaultCodeList.Remove(existingFault);
+                                FaultCodeList.Insert(0, existingFault);
                                 bNeedSort = true;
                             }
                         }
@@ -343,7 +343,7 @@ namespace CalleVia.GUILayer
                         else
                         {
                             // Take the whole data into the Model buffer.
-                            FaultCodeList.Insert(0, cTempFault);
+                            FaultCodeList.Insert(0, readFault);
                             bNeedSort = true;
                         }
                     }
@@ -364,7 +364,7 @@ namespace CalleVia.GUILayer
                         {
                             // The match needs the status of an active fault, "NewFault", compared
                             // ordinally and so case-sensitive.
-                            if (FaultCodeList.Any(p => ((p.FaultCode == (int)fc) && (String.CompareOrdinal(p.FaultStatus, "NewFault") == 0))))
+                            if (FaultCodeList.Any(p => ((p.FaultCode == fc) && (String.CompareOrdinal(p.FaultStatus, "NewFault") == 0))))
                             {
                                 // Setting FaultCodesToWatch clears the flag; it is set again
                                 // while a watched fault is still active.
