@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Data;
 
@@ -11,7 +10,6 @@ namespace CalleVia
     /// </summary>
     public class VisibilityConverter : IValueConverter
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             try
@@ -28,7 +26,6 @@ namespace CalleVia
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // The binding is one-way, so converting back always throws.

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using System.Windows;
@@ -23,7 +22,6 @@ namespace CalleVia
         /// Needs the native handle, so call from SourceInitialized or later; before that the handle
         /// is zero.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DisableCloseButton(this Window window)
         {
             var windowHandle = new WindowInteropHelper(window).Handle;
@@ -32,7 +30,6 @@ namespace CalleVia
             EnableMenuItem(systemMenu, SC_CLOSE, MF_GRAYED);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void EnableCloseButton(this Window window)
         {
             var windowHandle = new WindowInteropHelper(window).Handle;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -105,19 +104,13 @@ namespace CalleVia.DataLinkAccess
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2560)]
 			private string cExtendedErrorInfo;
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public short GetErrorCode() { return dlaErrorState; }
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetErrorCode(short _val) { dlaErrorState = _val; }
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public short GetErrorDetail() { return dwErrorCode; }
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetErrorDetail(short _val) { dwErrorCode = _val; }
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public string GetMessage() { return cExtendedErrorInfo; }
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetMessage(string _val) { cExtendedErrorInfo = _val; }
 		};
 
@@ -183,7 +176,6 @@ namespace CalleVia.DataLinkAccess
 		/// </summary>
 		public static DataLinkAccess Instance
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				if (instance == null)
@@ -201,9 +193,7 @@ namespace CalleVia.DataLinkAccess
 		/// </summary>
 		public string CbfFileName
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get { return cbfFileName; }
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set { cbfFileName = value; }
 		}
 
@@ -212,9 +202,7 @@ namespace CalleVia.DataLinkAccess
 		/// </summary>
 		public event EventHandler SendEvent
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			add { myEventHandler = (EventHandler)Delegate.Combine(myEventHandler, value); }
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			remove { myEventHandler = (EventHandler)Delegate.Remove(myEventHandler, value); }
 		}
 
@@ -223,12 +211,10 @@ namespace CalleVia.DataLinkAccess
 		/// </summary>
 		public ObservableCollection<string> InstalledDevicesList
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get { return installedDevices; }
 		}
 
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private DataLinkAccess()
 		{
 			startEndID = -1;
@@ -245,7 +231,6 @@ namespace CalleVia.DataLinkAccess
 		/// <summary>
 		/// Öffnet die Verbindung mit dem Steuergerät oder der DLA
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool ConnectDataLink(int deviceindex)
 		{
 			try
@@ -285,7 +270,6 @@ namespace CalleVia.DataLinkAccess
 		/// <summary>
 		/// Schließt die Verbindung mit dem Steuergerät oder der DLA
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool DisconnectDataLink()
 		{
 			try
@@ -310,7 +294,6 @@ namespace CalleVia.DataLinkAccess
 		/// Holt aus der DLA die Liste der derzeit verfügbaren Geräte 
 		/// und speichert sie in Liste
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void GetDeviceList()
 		{
 			// The list is cleared first, so it stays empty when no device is found or reading
@@ -368,7 +351,6 @@ namespace CalleVia.DataLinkAccess
 		/// <param name="message">In die Variabel wird - falls sie vorhanden ist - eine Fehlermeldung gespeichert.</param>
 		/// <param name="testAllParameters">Alle Parameter, wenn true, oder nur die Precondition Parameter, wenn false</param>
 		/// <returns>True: Die Precondition ist erfüllt. False oder Fehlermeldung: Die Precondition ist nicht erfüllt</returns>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool TestPreconditionsMet(IEnumerable<PreconditionParameter> preconditions, ref string message,
 			bool testAllParameters = true)
 		{
@@ -506,7 +488,6 @@ namespace CalleVia.DataLinkAccess
 		/// Das Array enthält AKTIVE & INAKTIVE Fehlercodes
 		/// </param>
 		/// <param name="faultcount">Anzahl der im Byte-Array abgelegte Fehlercodes</param>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetFaultCodeAsByteArray(ref byte[] fc, ref uint faultcount)
 		{
 			int tempResult = -1;
@@ -539,7 +520,6 @@ namespace CalleVia.DataLinkAccess
 		/// <param name="para">Das Zielspeicherobjekt, dass einen Wert aufnehmen soll.<para/>
 		/// Das ECMParameter Objekt enthält u.A. die Wertdarstellung vom enum ECM_PARAMETER_TYPE
 		/// </param>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool ReadParameter(ref ECMParameter para)
 		{
 			try
@@ -627,7 +607,6 @@ namespace CalleVia.DataLinkAccess
 		/// <summary>Marketing Name</summary>
 		public string MarketingName
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				// The buffer holds 32 characters, and the same limit is passed to the native call.
@@ -645,7 +624,6 @@ namespace CalleVia.DataLinkAccess
 		/// <param name="para">Das Zielspeicherobjekt, dass einen Wert aufnehmen soll.<para/>
 		/// Das Parameter-Modelobjekt enthält u.A. die Wertdarstellung vom enum ECM_PARAMETER_TYPE.
 		/// </param>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool ReadParameter(ref ECMTestStep para)
 		{
 			try
@@ -711,7 +689,6 @@ namespace CalleVia.DataLinkAccess
 		/// <param name="paraType">der Typ des Parameters</param>
 		/// <param name="value">Das generische object, in das der wert geschrieben werden soll.<para/>
 		/// </param>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool ReadParameter(string paraName, ECMParameterType paraType, ref object value)
 		{
 			try
@@ -774,7 +751,6 @@ namespace CalleVia.DataLinkAccess
 		/// </summary>
 		public bool IsConnected
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get { return deviceConnected; }
 		}
 
@@ -797,7 +773,6 @@ namespace CalleVia.DataLinkAccess
 		/// <exception cref="InvalidOperationException">Wird geworfen, falls eine ungültige Operation aufgerufen wird</exception>
 		/// <exception cref="ArgumentException">Wird geworfen, falls ein ungültiges Argument übergeben wird</exception>
 		/// <returns></returns>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool StartEDMEvent(string[] edmNames, string logFilePath)
 		{
 			if (deviceConnected == false)
@@ -856,7 +831,6 @@ namespace CalleVia.DataLinkAccess
 		/// Deaktiviert den Event-Monitor gestartet mit der Methode <see cref="StartEDMEvent"/>
 		/// </summary>
 		/// <remarks>Die zugehörige DLA-Methode ist immer erfolgreich.</remarks>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void StopEDMEvent()
 		{
 			// While disconnected, startEndID is left as it is.
@@ -879,7 +853,6 @@ namespace CalleVia.DataLinkAccess
 		/// Startet einen "Schreibvorgang" auf dem Steuergerät
 		/// </summary>
 		/// <returns>false falls ein Fehler aufgetreten ist, true falls alles korrekt läuft</returns>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool StartWriteParameter()
 		{
 			if (!deviceConnected)
@@ -900,7 +873,6 @@ namespace CalleVia.DataLinkAccess
 		/// <param name="operation">Name der Operation</param>
 		/// <param name="operationArguments">Parameter der Operation (z.B. ein "Schreibtyp" (Reset, 0 Byte), Resetart (2/3 Byte) oder ein 4-Byte Startadresse, etc..)</param>
 		/// <returns>TRUE = Erfolg FALSE = Fehler</returns>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool ExecuteOperation(string operation, byte[] operationArguments)
 		{
 			if (!deviceConnected)
@@ -921,7 +893,6 @@ namespace CalleVia.DataLinkAccess
 		/// <param name="para">Das Parameter-Modelobjekt. Soll das Restorewert gesetzt werden, dann wird die RestoreEigenschaft verwendet</param>
 		/// <param name="isRestore">Legt fest, ob der Wert restored wird (true) oder ob ein ganz normaler Wert geschrieben wird (false)</param>
 		/// <returns>TRUE = Erfolg FALSE = Fehler</returns>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool WriteParameter(ECMTestStep para, bool isRestore)
 		{
 			if (deviceConnected)

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Xml;
 using System.Globalization;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using TestConfigLoader;
 
 
@@ -23,7 +22,6 @@ namespace CalleVia.DataModel
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnPropertyChanged(String info)
         {
             if (PropertyChanged != null)
@@ -33,7 +31,6 @@ namespace CalleVia.DataModel
         }
         #endregion
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ECMParameter()
         {
             // Starts as an empty array, so RestoreValue is not null until a caller assigns null.
@@ -44,30 +41,24 @@ namespace CalleVia.DataModel
         private String paraName;
         public String ParaName
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return paraName; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.paraName = value; OnPropertyChanged("ParaName"); }
         }
 
         private String paraUnit;
         public String ParaUnit
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return paraUnit; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.paraUnit = value; OnPropertyChanged("ParaUnit"); }
         }
 
         private String paraDescription;
         public String ParaDescription
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return paraDescription; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.paraDescription = value; OnPropertyChanged("ParaDescription"); } 
         }
 
@@ -75,12 +66,10 @@ namespace CalleVia.DataModel
         private String paraValue;
         public String ParaValue
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return paraValue;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 this.paraValue = value; OnPropertyChanged("ParaValue"); 
@@ -89,7 +78,6 @@ namespace CalleVia.DataModel
 
         public String DisplayParaValue
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 // Shows only the part before the first '.', so "12.75" displays as "12" and ".5"
@@ -100,7 +88,6 @@ namespace CalleVia.DataModel
                 }
                 return paraValue;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.paraValue = value; OnPropertyChanged("DisplayParaValue"); }
         }
         #endregion
@@ -108,30 +95,25 @@ namespace CalleVia.DataModel
         private Byte[] restoreValue;
         public Byte[] RestoreValue
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return restoreValue; }
             // This raises "ConvertBytes", not "RestoreValue", so a binding to RestoreValue is not
             // notified by this setter.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.restoreValue = value; OnPropertyChanged("ConvertBytes"); }
         }
 
         private ECMParameterType paraType;
         public ECMParameterType ParaType
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return paraType; }
             // Unlike the inherited properties, this setter raises no change notification.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.paraType = value; }   
         }
 
         #endregion
 
         #region Internal Function
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal ECMParameterType ParseParameterType(String content)
         {
             // Matching is exact and ordinal, so any other text, including text with extra spaces,
@@ -147,7 +129,6 @@ namespace CalleVia.DataModel
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal CompareType ParseCompareType(String content)
         {
             switch (content)
@@ -162,7 +143,6 @@ namespace CalleVia.DataModel
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal TestStepOperation ParseStepOperation(String content)
         {
             switch (content)
@@ -176,7 +156,6 @@ namespace CalleVia.DataModel
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal SelvenixTextElement[] ParseTextElements(String content)
         {
             List<SelvenixTextElement> eleSet = new List<SelvenixTextElement>();
@@ -217,15 +196,12 @@ namespace CalleVia.DataModel
         private String passText;
         public String PassText
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return passText; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.passText = value; }
         }
 
         private Dictionary<int,String> failText;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void  AddFailText(SelvenixTextElement input)
         {
            // The first text for an index is kept, and later duplicates are ignored.
@@ -235,7 +211,6 @@ namespace CalleVia.DataModel
            }
            
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public String GetFailText(int index)
         {
             if (failText.Count == 0)
@@ -254,55 +229,44 @@ namespace CalleVia.DataModel
         private String statusText;
         public String StatusText
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return statusText; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.statusText = value; }
         }
 
         private Byte[] writeValue;
         public Byte[] WriteValue
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return writeValue; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.writeValue = value; }
         }
         private int timeOut;
         public int TimeOut
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return timeOut; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.timeOut = value; }
         }
         private TestStepOperation testAct;
         public TestStepOperation Operation
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return testAct; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.testAct = value; }
         }
         private CompareType compare;
         public CompareType Compare
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             { return compare; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.compare = value; }
         }
         #endregion
         #endregion
 
         #region Internal Function
-         [MethodImpl(MethodImplOptions.NoInlining)]
-         private void SetValue(TestStepOperation act,String paraName, ECMParameterType paraType, String paraValue, 
+        private void SetValue(TestStepOperation act,String paraName, ECMParameterType paraType, String paraValue, 
             int timeOut, SelvenixTextElement[] failText, String passText, String statusText, CompareType comparePara)
         {
 
@@ -337,7 +301,6 @@ namespace CalleVia.DataModel
 
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ECMTestStep(XmlNode xNode)
         {
             // With neither attribute present, every field keeps its default.
@@ -378,7 +341,6 @@ namespace CalleVia.DataModel
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public ECMTestStep()
         {
             failText = new Dictionary<int, string>();
@@ -388,7 +350,6 @@ namespace CalleVia.DataModel
         /// Two steps are equal when their ParaName values match ordinally. Two null names also
         /// count as equal.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Boolean Equals(object obj)
         {
             if (obj == null) return false;
@@ -397,14 +358,12 @@ namespace CalleVia.DataModel
             else return String.CompareOrdinal(ParaName, objAsPart.ParaName) == 0;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Boolean Equals(ECMTestStep other)
         {
             if (other == null) return false;
             return String.CompareOrdinal(ParaName, other.ParaName) == 0;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override int GetHashCode()
         {
             // This matches Equals by hashing only ParaName, and it throws when ParaName is null.
