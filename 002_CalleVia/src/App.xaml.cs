@@ -22,12 +22,12 @@ namespace CalleVia
 		[STAThread]
 		public static void Main()
 		{
-			bool flag;
-			// Only the first process to create this named mutex gets flag true; later instances
+			bool createdNew;
+			// Only the first process to create this named mutex gets createdNew true; later instances
 			// exit without doing anything.
-			using (Mutex mutex = new Mutex(true, StringTable.GetString(6140), out flag))
+			using (Mutex mutex = new Mutex(true, StringTable.GetString(6140), out createdNew))
 			{
-				if (flag)
+				if (createdNew)
 				{
 					try
 					{
